@@ -1,0 +1,6 @@
+using System;
+
+namespace Velsavel.Data
+{
+	public delegate double DateTimeConverter(DateTime value);
+}

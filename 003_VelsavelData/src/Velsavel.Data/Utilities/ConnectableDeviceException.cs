@@ -1,0 +1,11 @@
+using System;
+
+namespace Velsavel.Data
+{
+	public class ConnectableDeviceException : Exception
+	{
+		public ConnectableDeviceException (string message) : base(message)
+		{
+		}
+	}
+}

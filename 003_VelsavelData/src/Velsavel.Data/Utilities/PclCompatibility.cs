@@ -1,0 +1,10 @@
+namespace Velsavel.Data
+{
+    class PclCompatibility
+    {
+		public PclCompatibility()
+        {
+
+        }
+    }
+}

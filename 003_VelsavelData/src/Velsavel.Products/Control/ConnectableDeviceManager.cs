@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Velsavel.Products
+{
+    public interface IConnectableDeviceManager
+    {
+        Task<IEnumerable<ConnectableDevice>> ScanAsync();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Velsavel.Products.AquaflexApp
+{
+    public interface ILocale
+    {
+        string GetCurrent();
+    }
+}

@@ -1,0 +1,34 @@
+namespace Velsavel.Products.AquaflexApp.Models
+{
+    public enum ConnectedItemState
+    {
+        Available,
+        Unavailable,
+        Connecting,
+        ConnectCancelled,
+        Connected,
+        ConnectFailed,
+        ConnectTimedOut,
+        Disconnected,
+        LoadingSettings,
+        LoadingSettingsFailed
+    }
+    public interface IConnectedItemModel
+    {
+        bool IsConnecting { get; }
+
+        bool IsConnected { get; }
+
+        bool IsConnectable { get; }
+
+        string Name { get; }
+
+        string Status { get; }
+
+        string ConnectionType { get; }
+
+        void Connect();
+
+        void Disconnect();
+    }
+}

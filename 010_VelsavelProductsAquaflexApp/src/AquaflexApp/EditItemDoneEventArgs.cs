@@ -1,0 +1,10 @@
+using System;
+
+namespace Velsavel.Products.AquaflexApp
+{
+  public class EditItemDoneEventArgs : EventArgs
+  {
+    public string Old { get; set; }
+    public string New { get; set; }
+  }
+}

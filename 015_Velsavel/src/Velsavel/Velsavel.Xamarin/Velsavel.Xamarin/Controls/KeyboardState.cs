@@ -1,0 +1,11 @@
+namespace Xamarin.Velsavel.Controls
+{
+    /// <summary>
+    /// Visibility state of the keyboard.
+    /// </summary>
+    public enum KeyboardState
+    {
+        Visible = 0,
+        Hidden = 1
+    }
+}
