@@ -1,0 +1,77 @@
+// Stand-in for ServiceStack.Client's JsonServiceClient (not served here): real HTTP through
+// HttpClient, JSON through ServiceStack.Text. A request DTO is sent to the path of its [Route].
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+
+namespace ServiceStack
+{
+    public class JsonServiceClient : IDisposable
+    {
+        readonly HttpClient http = new HttpClient();
+
+        public JsonServiceClient(string baseUri)
+        {
+            BaseUri = baseUri;
+            Headers = new Dictionary<string, string>();
+        }
+
+        public string BaseUri { get; set; }
+        public Dictionary<string, string> Headers { get; private set; }
+
+        public T Get<T>(string relativeOrAbsoluteUrl)
+        {
+            return Send<T>(HttpMethod.Get, relativeOrAbsoluteUrl, null);
+        }
+
+        public T Post<T>(IReturn<T> request)
+        {
+            var route = request.GetType().GetCustomAttributes<RouteAttribute>().First();
+            return Send<T>(HttpMethod.Post, route.Path, request.ToJson());
+        }
+
+        T Send<T>(HttpMethod method, string url, string json)
+        {
+            var uri = url.StartsWith("http") ? url : BaseUri.TrimEnd('/') + "/" + url.TrimStart('/');
+            using (var msg = new HttpRequestMessage(method, uri))
+            {
+                msg.Headers.Accept.ParseAdd("application/json");
+                foreach (var h in Headers)
+                    msg.Headers.TryAddWithoutValidation(h.Key, h.Value);
+                if (json != null)
+                    msg.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                using (var res = http.Send(msg))
+                {
+                    var body = res.Content.ReadAsStringAsync().Result;
+                    if (!res.IsSuccessStatusCode)
+                        throw new WebServiceException(res.StatusCode, body);
+                    if (typeof(T) == typeof(string))
+                        return (T)(object)body;
+                    return body.FromJson<T>();
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            http.Dispose();
+        }
+    }
+
+    public class WebServiceException : Exception
+    {
+        public WebServiceException(HttpStatusCode status, string body)
+            : base(status + ": " + body)
+        {
+            StatusCode = (int)status;
+            ResponseBody = body;
+        }
+
+        public int StatusCode { get; private set; }
+        public string ResponseBody { get; private set; }
+    }
+}
