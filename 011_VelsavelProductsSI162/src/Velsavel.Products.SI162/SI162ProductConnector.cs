@@ -7,7 +7,6 @@ using System.Timers;
 using System.Linq;
 using Velsavel.Data.Types;
 using Velsavel.Data.Enumerations;
-using Velsavel.Data.Extensions;
 
 namespace Velsavel.Products.SI162
 {
@@ -960,7 +959,7 @@ namespace Velsavel.Products.SI162
 			return cnt;
 		}
 
-        public bool TakeCurrentReading(out double Moisture, out double Temperature, AquaflexSoilType soilType = AquaflexSoilType.clay)
+        public bool TakeCurrentReading(out double Moisture, out double Temperature, AquaflexSoilType soilType = AquaflexSoilType.Clay)
         {
             bool retVal = false;
             Temperature = 0;
@@ -977,7 +976,7 @@ namespace Velsavel.Products.SI162
             }
             return retVal;
         }
-		public bool TakeCurrentReading(out AquaflexData data, AquaflexSoilType soilType = AquaflexSoilType.clay)
+		public bool TakeCurrentReading(out AquaflexData data, AquaflexSoilType soilType = AquaflexSoilType.Clay)
 		{
 			bool retVal = false;
 			data = new AquaflexData();
@@ -1016,7 +1015,7 @@ namespace Velsavel.Products.SI162
                 data.Level = l;
                 data.Corner = c;
 
-                data.CalculateMoisture(AquaflexSoilType.clay);
+                data.CalculateMoisture(AquaflexSoilType.Clay);
 
                 retVal = true;
             }
@@ -1025,7 +1024,7 @@ namespace Velsavel.Products.SI162
 
         public SensorDataCollection DownloadData(DateTime? from = null, DateTime? to = null)
         {
-			List<ISensorData> data = DownloadSensorData(null, from, to, AquaflexSoilType.unknown, false, 0);
+			List<ISensorData> data = DownloadSensorData(null, from, to, AquaflexSoilType.Undefined, false, 0);
 			var last = data.LastOrDefault();
 
 			SensorProfile prof = new SensorProfile() 
@@ -1039,24 +1038,24 @@ namespace Velsavel.Products.SI162
 
         public List<ISensorData> DownloadSensorData()
         {
-            return DownloadSensorData(null, null, null, AquaflexSoilType.unknown, false, 0);
+            return DownloadSensorData(null, null, null, AquaflexSoilType.Undefined, false, 0);
         }
 
         public List<ISensorData> DownloadSensorData(bool ignorefaults = false)
         {
-			return DownloadSensorData(null, null, null, AquaflexSoilType.clay, ignorefaults);
+			return DownloadSensorData(null, null, null, AquaflexSoilType.Clay, ignorefaults);
         }
 
         public List<ISensorData> DownloadSensorData(int? useSensorId = null)
         {
-            return DownloadSensorData(useSensorId, null, null, AquaflexSoilType.unknown, false, 0);
+            return DownloadSensorData(useSensorId, null, null, AquaflexSoilType.Undefined, false, 0);
         }
 
         public List<ISensorData> DownloadSensorData(
 			DateTime? from = null, 
 			DateTime? to = null) 
         { 
-            return DownloadSensorData(null, from, to, AquaflexSoilType.unknown, false, 0);
+            return DownloadSensorData(null, from, to, AquaflexSoilType.Undefined, false, 0);
         }
 
         public void DownloadSensorDataCancel()
@@ -1067,7 +1066,7 @@ namespace Velsavel.Products.SI162
             int? useSensorId = null,
 			DateTime? from = null, 
 			DateTime? to = null, 
-            AquaflexSoilType useSoilType = AquaflexSoilType.unknown, 
+            AquaflexSoilType useSoilType = AquaflexSoilType.Undefined, 
 			bool ignoreFaults = false,
             double lmcavg = 0) 
         {
@@ -1171,7 +1170,7 @@ namespace Velsavel.Products.SI162
 										Double.TryParse(vals[2], out lv);
 										Double.TryParse(vals[3], out mst);
 										Double.TryParse(vals[4], out tm);
-                                        if (useSoilType != AquaflexSoilType.unknown)
+                                        if (useSoilType != AquaflexSoilType.Undefined)
                                         {
                                             var sum = retVal.Count;
                                             if (sum > 40)

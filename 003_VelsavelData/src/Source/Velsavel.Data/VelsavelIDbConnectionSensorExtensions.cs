@@ -523,7 +523,7 @@ namespace Velsavel.Data
                 using (var transaction = Db.BeginTransaction())
                 {
 
-                    if (Db.GetDbType() == VelsavelDbTypes.TSQL)
+                    if (Db.GetDbType() == ORMType.SQLServer)
                     {
                         rows = InsertSensorDataRowsTSQL(Db, profile, data, src, overwrite);
                     }

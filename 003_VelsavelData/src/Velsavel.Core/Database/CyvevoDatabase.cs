@@ -4,14 +4,11 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using Velsavel.Data.DbProviders.Sqlite;
 using Velsavel.Data.Types;
-using Velsavel.Data.JSON;
-using Velsavel.XTSClasses;
 
 namespace Velsavel.Data.Database
 {
-    public class CyvevoDatabase : GenericDatabase
+    public partial class CyvevoDatabase : GenericDatabase
     {
         public const double DatabaseVersion = 1.63;
 

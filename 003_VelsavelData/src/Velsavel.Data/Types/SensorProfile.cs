@@ -235,7 +235,7 @@ namespace Velsavel.Data.Types
             if (!string.IsNullOrWhiteSpace(datatype))
             {
                 var aname = typeof(SensorData).GetTypeDetails().Assembly.FullName;
-                sensorDataType = Type.GetType(string.Format("{0},{1}", datatype, aname), true);
+                sensorDataType = System.Type.GetType(string.Format("{0},{1}", datatype, aname), true);
             }
             return sensorDataType;
         }

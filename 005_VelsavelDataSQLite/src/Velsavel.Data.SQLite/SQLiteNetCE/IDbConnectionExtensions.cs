@@ -95,12 +95,12 @@ namespace Velsavel.Data.SQLiteNet
             {
                 var sqlIdxCol = string.Format("drop table if exists \"{0}\"", map.TableName);
                 db.Execute(sqlIdxCol);
-                db.CreateTable(map.MappedType, CreateFlags.ImplicitPK | CreateFlags.ImplicitIndex | CreateFlags.AutoIncPK, null);
+                db.CreateTable(map.MappedType, CreateFlags.ImplicitPK | CreateFlags.ImplicitIndex | CreateFlags.AutoIncPK);
             }
             else // adding non index cols only
                 foreach (var p in colsToBeAdded)
                 {
-                    var ddl = string.Format("alter table \"{0}\" add column {1}", map.TableName, Orm.SqlDecl(p, db.StoreDateTimeAsTicks));
+                    var ddl = string.Format("alter table \"{0}\" add column {1}", map.TableName, Orm.SqlDecl(p, db.StoreDateTimeAsTicks, db.StoreTimeSpanAsTicks));
                     db.Execute(ddl);
                 }
             
@@ -111,18 +111,18 @@ namespace Velsavel.Data.SQLiteNet
             return db.CreateTable(typeof(T), createFlags, null);
         }
 
-        private static int CreateTable(this SQLiteConnection db, Type ty, CreateFlags createFlags = CreateFlags.None)
+        public static int CreateTable(this SQLiteConnection db, Type ty, CreateFlags createFlags, string tableName)
         {
             var map = db.GetMapping(ty, createFlags);
 
-            var query = "CREATE TABLE IF NOT EXISTS \"" + map.TableName + "\"(\n";
+            var query = "CREATE TABLE IF NOT EXISTS \"" + (tableName ?? map.TableName) + "\"(\n";
 
             var decls = string.Empty;
             var declPK = string.Empty;
 
             foreach (var p in map.Columns)
             {
-                var declWithoutNullable = Orm.SqlDecl(p, false);
+                var declWithoutNullable = Orm.SqlDecl(p, false, false);
 
                 if (declWithoutNullable.EndsWith("varchar "))
                 {
@@ -151,7 +151,7 @@ namespace Velsavel.Data.SQLiteNet
 
         public static string SqlDecl(SQLite.TableMapping.Column p, bool storeDateTimeAsTicks)
         {
-            string decl = "\"" + p.Name + "\" " + Orm.SqlType(p, storeDateTimeAsTicks) + " ";
+            string decl = "\"" + p.Name + "\" " + Orm.SqlType(p, storeDateTimeAsTicks, false) + " ";
             if (!p.IsNullable)
             {
                 decl += "not null ";

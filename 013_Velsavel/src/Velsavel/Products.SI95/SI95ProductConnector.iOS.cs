@@ -7,7 +7,6 @@ using System.Net.Sockets;
 
 using Velsavel;
 using Velsavel.Data.Enumerations;
-using Velsavel.Data.Interfaces;
 using Velsavel.Data.Types;
 
 namespace Velsavel.Products.SI95
@@ -298,7 +297,7 @@ namespace Velsavel.Products.SI95
             return DateTime.SpecifyKind(DateTime.FromOADate(day + hours / 24.0 + minutes / 1440.0), DateTimeKind.Local);
         }
 
-        public bool TakeCurrentReading(out double Moisture, out double Temperature, AquaflexSoilType soilType = AquaflexSoilType.SAND_10_30)
+        public bool TakeCurrentReading(out double Moisture, out double Temperature, AquaflexSoilType soilType = AquaflexSoilType.Sandy)
         {
             bool success = false;
 
@@ -316,7 +315,7 @@ namespace Velsavel.Products.SI95
             return success;
         }
 
-        public bool TakeCurrentReading(out AquaflexData data, AquaflexSoilType soilType = AquaflexSoilType.SAND_10_30)
+        public bool TakeCurrentReading(out AquaflexData data, AquaflexSoilType soilType = AquaflexSoilType.Sandy)
         {
             bool success = false;
 
@@ -343,7 +342,7 @@ namespace Velsavel.Products.SI95
 
         public SensorDataCollection DownloadData(DateTime? from = null, DateTime? to = null)
         {
-            List<ISensorData> data = DownloadSensorData(null, from, to, AquaflexSoilType.SAND_10_30);
+            List<ISensorData> data = DownloadSensorData(null, from, to, AquaflexSoilType.Sandy);
 
             ISensorData latestdata = data.LastOrDefault();
             SensorProfile sproperties = new SensorProfile()
@@ -359,19 +358,19 @@ namespace Velsavel.Products.SI95
 
         public List<ISensorData> DownloadSensorData()
         {
-            return DownloadSensorData(null, null, null, AquaflexSoilType.SAND_10_30);
+            return DownloadSensorData(null, null, null, AquaflexSoilType.Sandy);
         }
         public List<ISensorData> DownloadSensorData(bool ignorefaults = false)
         {
-            return DownloadSensorData(null, null, null, AquaflexSoilType.SAND_10_30, ignorefaults);
+            return DownloadSensorData(null, null, null, AquaflexSoilType.Sandy, ignorefaults);
         }
         public List<ISensorData> DownloadSensorData(int? useSensorId = null)
         {
-            return DownloadSensorData(useSensorId, null, null, AquaflexSoilType.SAND_10_30);
+            return DownloadSensorData(useSensorId, null, null, AquaflexSoilType.Sandy);
         }
         public List<ISensorData> DownloadSensorData(DateTime? from = null, DateTime? to = null)
         {
-            return DownloadSensorData(null, from, to, AquaflexSoilType.SAND_10_30);
+            return DownloadSensorData(null, from, to, AquaflexSoilType.Sandy);
         }
 
         public void DownloadSensorDataCancel()
@@ -379,7 +378,7 @@ namespace Velsavel.Products.SI95
             _okToDownload = false;
         }
 
-        public List<ISensorData> DownloadSensorData(int? useSensorId = null, DateTime? from = null, DateTime? to = null, AquaflexSoilType useSoilType = AquaflexSoilType.SAND_10_30, bool ignoreFaults = false, double lmcavg = 0.0)
+        public List<ISensorData> DownloadSensorData(int? useSensorId = null, DateTime? from = null, DateTime? to = null, AquaflexSoilType useSoilType = AquaflexSoilType.Sandy, bool ignoreFaults = false, double lmcavg = 0.0)
         {
             List<AquaflexData> data = new List<AquaflexData>();
             SensorProfile sproperties = new SensorProfile()
@@ -553,7 +552,7 @@ namespace Velsavel.Products.SI95
             return data.OrderBy(q => q.Timestamp).ToList<ISensorData>();
         }
 
-        public List<ISensorData> DownloadSensorDataOld(int? useSensorId = null, DateTime? from = null, DateTime? to = null, AquaflexSoilType useSoilType = AquaflexSoilType.SAND_10_30, bool ignoreFaults = false, double lmcavg = 0.0)
+        public List<ISensorData> DownloadSensorDataOld(int? useSensorId = null, DateTime? from = null, DateTime? to = null, AquaflexSoilType useSoilType = AquaflexSoilType.Sandy, bool ignoreFaults = false, double lmcavg = 0.0)
         {
             List<AquaflexData> data = new List<AquaflexData>();
             SensorProfile sproperties = new SensorProfile()
@@ -984,7 +983,7 @@ namespace Velsavel.Products.SI95
 
 
 
-        public static AquaflexData ParseCurrentReading(string response, AquaflexSoilType soilType = AquaflexSoilType.SAND_10_30)
+        public static AquaflexData ParseCurrentReading(string response, AquaflexSoilType soilType = AquaflexSoilType.Sandy)
         {
             AquaflexData data = new AquaflexData()
             {

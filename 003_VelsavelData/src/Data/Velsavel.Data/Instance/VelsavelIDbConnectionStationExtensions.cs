@@ -1,4 +1,3 @@
-using ServiceStack.OrmLite;
 
 using System;
 using System.Collections.Generic;

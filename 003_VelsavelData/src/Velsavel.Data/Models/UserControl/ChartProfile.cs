@@ -1,6 +1,6 @@
 using ServiceStack.DataAnnotations;
 using ServiceStack.Text;
-using Velsavel.Data.Extensions;
+using ServiceStack;
 using Velsavel.Data.Types;
 using System.Collections.Generic;
 using System.Linq;

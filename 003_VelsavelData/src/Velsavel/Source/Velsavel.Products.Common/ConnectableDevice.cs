@@ -27,7 +27,7 @@ namespace Velsavel.Products
         public string Name { get => name; set { name = value; Notify(nameof(Name)); } }
         public string ConnectionType { get => connectionType; protected set { connectionType = value; Notify(nameof(ConnectionType)); } }
         public ConnectableDeviceState State { get => connectedItemState;
-            protected set { connectedItemState = value; Notify(nameof(State)); OnStateChanged(); } }
+            protected set { connectedItemState = value; Notify(nameof(State)); InternalStateChanged(); } }
 
         protected virtual void OnStateChanged()
         {

@@ -55,7 +55,7 @@ namespace Velsavel.Data.Database
 
                     using (var transaction = con.BeginTransaction())
                     {
-                        con.InsertAll<T>(vals, recursive : false);
+                        con.InsertAll<T>(vals, references: false);
                         transaction.Commit();
                     }
                 }
@@ -77,7 +77,7 @@ namespace Velsavel.Data.Database
                 {
                     using (var transaction = con.BeginTransaction())
                     {
-                        con.InsertAll<T>(vals, recursive : false);
+                        con.InsertAll<T>(vals, references: false);
                         transaction.Commit();
                     }
                 }
@@ -99,7 +99,7 @@ namespace Velsavel.Data.Database
                 {
                     using (var transaction = con.BeginTransaction())
                     {
-                        con.UpdateAll<T>(vals, recursive: false);
+                        con.UpdateAll<T>(vals, references: false);
                         transaction.Commit();
                     }
                 }
@@ -131,7 +131,7 @@ namespace Velsavel.Data.Database
             {
                 using (var con = _dbMan.OpenConnection())
                 {
-                    con.Delete<T>(val, recursive: false);
+                    con.Delete<T>(val, references: false);
                 }
             }
 		}
@@ -144,7 +144,7 @@ namespace Velsavel.Data.Database
                 {
                     using (var transaction = con.BeginTransaction())
                     {
-                        con.DeleteAll<T>(vals, recursive : false);
+                        con.DeleteAll<T>(vals, references: false);
                         transaction.Commit();
                     }
                 }
@@ -168,7 +168,7 @@ namespace Velsavel.Data.Database
                     con.CreateTableIfNotExists<T>();
                     using (var transaction = con.BeginTransaction())
                     {
-                        con.InsertAll<T>(vals, recursive: false);
+                        con.InsertAll<T>(vals, references: false);
                         transaction.Commit();
                     }
                 }
@@ -195,7 +195,7 @@ namespace Velsavel.Data.Database
                         {
                             try
                             {
-                                con.Insert<T>(val, recursive: false);
+                                con.Insert<T>(val, references: false);
                                 ++ret;
                             }
                             catch { }
