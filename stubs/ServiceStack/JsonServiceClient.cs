@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
+using ServiceStack.Text;
 
 namespace ServiceStack
 {
@@ -31,7 +32,7 @@ namespace ServiceStack
         public T Post<T>(IReturn<T> request)
         {
             var route = request.GetType().GetCustomAttributes<RouteAttribute>().First();
-            return Send<T>(HttpMethod.Post, route.Path, request.ToJson());
+            return Send<T>(HttpMethod.Post, route.Path, JsonSerializer.SerializeToString(request, request.GetType()));
         }
 
         T Send<T>(HttpMethod method, string url, string json)

@@ -21,21 +21,27 @@ namespace Velsavel.Data
             });
         }
 
-        private string _apiUrl = "https://api.sample-backend.example";
+        private string _apiUrl = Environment.GetEnvironmentVariable("VELSAVEL_API_URL") ?? "https://api.sample-backend.example";
 
         /// <summary>
         /// Sends the user's credentials to the API.
         /// </summary>
         public VelsavelApiAuthResponse Login(string apiUrl, string username, string password)
         {
-            var result = this.SendRequest("POST", "/auth/credentials", new VelsavelApiAuthRequest()
+            if (!string.IsNullOrEmpty(apiUrl))
+            {
+                this._apiUrl = apiUrl;
+            }
+
+            var result = this.SendRequest<VelsavelApiAuthResponse>("POST", "/auth/credentials", new VelsavelApiAuthRequest()
             {
                 UserName = username,
                 Password = password,
                 RememberMe = true
             });
 
-            VelsavelApiAuthResponse authResponse = null;
+            VelsavelApiAuthResponse authResponse = result.Result;
+            this._authResponse = authResponse;
 
             return authResponse;
         }

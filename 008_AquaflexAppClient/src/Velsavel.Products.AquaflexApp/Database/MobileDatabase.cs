@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Velsavel.Data;
 using Velsavel.Data.Database;
 using Velsavel.Data.Types;
-using Velsavel.Data.Utils;
 
 namespace Velsavel.Products.AquaflexApp.Database
 {

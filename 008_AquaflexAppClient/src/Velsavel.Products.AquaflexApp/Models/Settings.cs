@@ -1,11 +1,8 @@
-using Velsavel.Data.Utils;
-using Velsavel.Products.AquaflexApp.Utils;
 using System;
 using System.Threading.Tasks;
 using System.Collections.ObjectModel;
 using Velsavel.Data.Types;
 using Velsavel.Data.Database;
-using Velsavel.Data.Utils.Async;
 
 namespace Velsavel.Products.AquaflexApp.Models
 {

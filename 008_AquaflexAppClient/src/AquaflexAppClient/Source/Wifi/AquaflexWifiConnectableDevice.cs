@@ -1,4 +1,3 @@
-using Velsavel.Data.ObjectHandling;
 using Velsavel.Data;
 using Velsavel.Data.Types;
 using Velsavel.Products.AquaflexApp.Models;

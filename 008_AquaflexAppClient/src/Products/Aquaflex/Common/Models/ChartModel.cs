@@ -12,6 +12,7 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
+using AxisPosition = OxyPlot.Axes.AxisPosition;
 using Velsavel.Data;
 using Velsavel.Data.Charting;
 using Velsavel.Data.Formatting;

@@ -1,5 +1,6 @@
 using OxyPlot;
 using Velsavel.Data.Types;
+using Velsavel.Data;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

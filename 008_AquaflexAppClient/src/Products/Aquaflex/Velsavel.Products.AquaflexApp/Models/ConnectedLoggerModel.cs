@@ -1,5 +1,3 @@
-using Aquaflex;
-using AquaflexSmart;
 using System;
 using System.Collections.Generic;
 using System.Linq;
