@@ -4,6 +4,7 @@ namespace Velsavel.Data.Enumerations
     {
         Undefined = 0,
         Sandy = 1,
-        Clay = 2
+        Clay = 2,
+        Fresh = Undefined
     }
 }

@@ -14,7 +14,20 @@ namespace Velsavel.Products
         Disconnecting = 7,
         Disconnected = 8,
         LoadingSettings = 9,
-        LoadingSettingsFailed = 10
+        LoadingSettingsFailed = 10,
+        Idle = 11,
+        Off = 12,
+        Downloading = 13,
+        NotConnected = 14,
+
+        // the names the loggers and the view models use for the states above
+        Scanned = Available,
+        Cancelled = ConnectCancelled,
+        FailedToConnect = ConnectFailed,
+        ConnectionFailed = ConnectFailed,
+        Error = ConnectFailed,
+        ConnectionTimeout = ConnectTimedOut,
+        FailedToRead = LoadingSettingsFailed,
     }
 
     public interface IConnectableDeviceModel

@@ -11,7 +11,9 @@ namespace Velsavel.Products.AquaflexApp.Models
         ConnectTimedOut,
         Disconnected,
         LoadingSettings,
-        LoadingSettingsFailed
+        LoadingSettingsFailed,
+        Loading = LoadingSettings,
+        LoadingFailed = LoadingSettingsFailed
     }
     public interface IConnectedItemModel
     {
