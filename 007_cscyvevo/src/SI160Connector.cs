@@ -10,8 +10,6 @@ namespace Velsavel.Products.Cyvevo.CLUCommon
     /// </summary>
     public partial class SI160Connector : IProductConnector
     {
-        SI160Settings _settings;
-        ProductConnectionInfo _connection;
 
         #region IProductConnector implementation
 

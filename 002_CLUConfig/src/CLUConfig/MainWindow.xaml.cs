@@ -21,7 +21,7 @@ namespace Velsavel.Products.Cyvevo.CLUConfig
         {
             InitializeComponent();
 
-            pConf = new ProductConnectionInfo(ProductConnectionMethod.COM, "COM1,115200");
+            pConf = new ProductConnectionInfo(ProductConnectionMethod.Serial, "COM1,115200");
             connect = new SI160Connector();
             connect.OnConnectorEvent += new ProductConnectorEvent(connect_OnConnectorEvent);
             settings = connect.GetProductSettings();
@@ -44,8 +44,8 @@ namespace Velsavel.Products.Cyvevo.CLUConfig
 
             switch (TaskType)
             {
-                case ProductConnectorTaskType.DownLoadSettings:
-                    if (EventType == ProductConnectorEventType.Completed)
+                case ProductConnectorTaskType.DownloadSettings:
+                    if (EventType == ProductConnectorEventType.Complete)
                     {
                         messageLabel.Content = "Download complete";
                     }
@@ -55,8 +55,8 @@ namespace Velsavel.Products.Cyvevo.CLUConfig
                     }
                     break;
 
-                case ProductConnectorTaskType.UpLoadSettings:
-                    if (EventType == ProductConnectorEventType.Completed)
+                case ProductConnectorTaskType.UploadSettings:
+                    if (EventType == ProductConnectorEventType.Complete)
                     {
                         messageLabel.Content = "Upload complete";
                     }
@@ -66,10 +66,10 @@ namespace Velsavel.Products.Cyvevo.CLUConfig
                     }
                     break;
 
-                case ProductConnectorTaskType.DownLoadLogFile:
+                case ProductConnectorTaskType.DownloadData:
                     switch (EventType)
                     {
-                        case ProductConnectorEventType.Completed:
+                        case ProductConnectorEventType.Complete:
                             messageLabel.Content = "Data download complete";
                             LoadButton.IsEnabled = true;
                             SaveButton.IsEnabled = true;
@@ -87,7 +87,7 @@ namespace Velsavel.Products.Cyvevo.CLUConfig
                             SaveLogsButton.IsEnabled = true;
                             ForensicLogsButton.IsEnabled = true;
                             break;
-                        case ProductConnectorEventType.Failed:
+                        case ProductConnectorEventType.Error:
                             messageLabel.Content = "An error occured while downloading";
                             LoadButton.IsEnabled = true;
                             SaveButton.IsEnabled = true;
@@ -115,7 +115,7 @@ namespace Velsavel.Products.Cyvevo.CLUConfig
                     break;
             }
 
-            if (EventType == ProductConnectorEventType.Failed)
+            if (EventType == ProductConnectorEventType.Error)
             {
                 bottomStackPanel.Background = System.Windows.Media.Brushes.LightSalmon;
             }
@@ -175,7 +175,7 @@ namespace Velsavel.Products.Cyvevo.CLUConfig
 
                 if (selectedPort.Length > 2)
                 {
-                    pConf = new ProductConnectionInfo(ProductConnectionMethod.COM, selectedPort + ",115200");
+                    pConf = new ProductConnectionInfo(ProductConnectionMethod.Serial, selectedPort + ",115200");
                     LoadButton.IsEnabled = true;
                     SaveButton.IsEnabled = true;
 

@@ -9,13 +9,12 @@ using Velsavel.Data;
 using Velsavel.Data.Types;
 using Velsavel.Data.Aquaflex;
 using Velsavel.Data.Formatting;
-using Velsavel.Data.EnvironmentManagement;
 
 namespace Velsavel.Products.Cyvevo.CLUCommon
 {
     public partial class SI160Connector : IProductConnector
     {
-        SI160Settings _settings;
+        SI160Settings _settings = new SI160Settings();
         ProductConnectionInfo _connection;
         ISI160Connection _comms;
         ProductConnectorEvent e;
