@@ -6,12 +6,6 @@ using Xamarin.Forms;
 
 namespace Xamarin.Velsavel.Controls
 {
-    public enum ViewOrientation
-    {
-        None,
-        Portrait,
-        Landscape
-    }
 
     
 

@@ -8,6 +8,7 @@ namespace Xamarin.Velsavel.Controls
         ImageToLeft = 0,
         ImageOnTop = 1,
         ImageToRight = 2,
-        ImageOnBottom = 3
+        ImageOnBottom = 3,
+        TextLeft = ImageToRight
     }
 }

@@ -6,6 +6,7 @@ namespace Xamarin.Velsavel.Controls
     public enum KeyboardState
     {
         Visible = 0,
-        Hidden = 1
+        Hidden = 1,
+        Shown = Visible
     }
 }
