@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Velsavel.Data;
@@ -41,6 +42,31 @@ namespace Velsavel.Tests.Data
                 Assert.True(con.TableExists("AquaflexLoggerProfile"));
                 Assert.True(con.TableExists("AppSettingRow"));
             }
+        }
+
+        [Fact]
+        public void CyvevoDatabaseAtAnOlderVersionIsUpgradedToTheLatest()
+        {
+            var manager = new SQLiteDbManager(NewDbFile());
+            new CyvevoDatabase(manager, doCheck: true);
+            using (var con = manager.OpenConnection())
+            {
+                con.DeleteAll<DatabaseInformation>();
+                con.AddDatabaseVersionEntry("1.50");
+            }
+
+            var db = new CyvevoDatabase(manager, doCheck: false);
+            var started = new List<string>();
+            var completed = false;
+            db.UpgradeStarted += (s, e) => started.Add(e.Version);
+            db.UpgradeComplete += (s, e) => completed = true;
+            db.CheckDatabase();
+
+            Assert.True(completed);
+            Assert.Contains("1.53", started);
+            Assert.Equal("1.63", started.Last());
+            using (var con = manager.OpenConnection())
+                Assert.Equal(CyvevoDatabase.DatabaseVersion, con.GetLatestDatabaseVersionEntry().VersionNumber);
         }
     }
 }

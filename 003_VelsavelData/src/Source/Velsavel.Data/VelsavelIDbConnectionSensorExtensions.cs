@@ -580,13 +580,13 @@ namespace Velsavel.Data
                 double[] values = GetSensorDataColumnValues(type, realrecord);
                 string[] fields = new string[values.Length];
                 for (int k = 0; k < values.Length; k++) {
-                    fields[k] = String.Concat("[", columns[k], "]=", values[k]);
+                    fields[k] = String.Concat("[", columns[k], "]=", values[k].ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
                 var update = "UPDATE " + table + " SET " + String.Join(", ", fields) + " WHERE UniqueCode=" + realrecord.UniqueCode;
                 var exist = String.Format("SELECT COUNT(Id) FROM {0} WHERE UniqueCode={1}", type.Replace("Velsavel.Data.Types.", ""), realrecord.UniqueCode);
                 var insert = " INSERT INTO " + table + " (SourceId, UniqueCode, [Timestamp], QCode, SensorId, SensorUid, " + String.Join(", ", columns.Select(q => "[" + q + "]")) + ")\r\n";
                 insert += String.Format(" VALUES ({0}, {1}, {2}, {3}, {4} , '{5}', ", realrecord.SourceId, realrecord.UniqueCode, realrecord.Timestamp, (realrecord.QCode != null ? realrecord.QCode.ToString() : "NULL"), realrecord.SensorId, (realrecord.SensorUid != null ? realrecord.SensorUid.Replace("'", "''") : "NULL"));
-                insert += String.Join(", ", values) + ")\r\n";
+                insert += String.Join(", ", values.Select(v => v.ToString(System.Globalization.CultureInfo.InvariantCulture))) + ")\r\n";
 
                 result = overwrite ? Db.ExecuteSql(update) : Db.Scalar<int>(exist);
                 if (result == 0)

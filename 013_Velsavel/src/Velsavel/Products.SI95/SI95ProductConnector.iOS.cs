@@ -409,12 +409,12 @@ namespace Velsavel.Products.SI95
             }
 
 
-            if (from.Value.Kind != DateTimeKind.Local)
+            if (from.Value.Kind == DateTimeKind.Utc)
             {
                 from = from.Value.ToLocalTime();
             }
 
-            if (to.Value.Kind != DateTimeKind.Local)
+            if (to.Value.Kind == DateTimeKind.Utc)
             {
                 to = to.Value.ToLocalTime();
             }
