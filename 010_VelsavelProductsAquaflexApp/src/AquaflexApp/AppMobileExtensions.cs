@@ -1,6 +1,5 @@
 using System;
 
-using Velsavel.Xamarin;
 
 namespace Velsavel.Products.AquaflexApp
 {

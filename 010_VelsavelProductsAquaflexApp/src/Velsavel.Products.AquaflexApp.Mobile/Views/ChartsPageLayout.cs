@@ -1253,7 +1253,7 @@ namespace Velsavel.Products.AquaflexApp.Views
 						{
 							if (!res)
 							{
-								await AppHelpers.DisplayAlert(L10n.Localize("Chart_ExportEmailFailed"), L10n.Localize("Chart_ExportEmailFailedMEssage"), L10n.Localize("Label_Ok"));
+								await AppHelpers.DisplayAlert(L10n.Localize("Chart_ExportEmailFailed"), L10n.Localize("Chart_ExportEmailFailedMessage"), L10n.Localize("Label_Ok"));
 							}
 							await Task.Delay(5000);
 							AppHelpers.GetVelsavelIO(VelsavelApp.Current).DeleteFile(fullpath);

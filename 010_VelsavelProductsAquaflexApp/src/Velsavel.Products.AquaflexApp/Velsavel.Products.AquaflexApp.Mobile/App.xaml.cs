@@ -59,7 +59,7 @@ namespace Velsavel.Products.AquaflexApp
             {
                 DbLoadingText = string.Format("{0}\r\n", L10n.Localize("Settings_DatabaseMaintenanceMessage"));
                 
-                await cyvevoDatabase.CheckDatabaseAsync(convertToBulkInsert: true);
+                await cyvevoDatabase.CheckDatabaseAsync(allowUpgrade: true);
                 DbLoadingText += string.Format("All Done\r\n");
 
                 VelsavelApp.Init("", cyvevoDatabase);

@@ -7,7 +7,6 @@ using Xamarin.Forms;
 using Velsavel;
 using Velsavel.Data.Types;
 using Velsavel.Products.AquaflexApp.Mobile.Views.Connect;
-using Velsavel.Products.AquaflexApp.Mobile.Behaviours;
 using Velsavel.Products.AquaflexApp.Mobile.Views;
 
 namespace Velsavel.Products.AquaflexApp.Mobile.ViewModels.Charts

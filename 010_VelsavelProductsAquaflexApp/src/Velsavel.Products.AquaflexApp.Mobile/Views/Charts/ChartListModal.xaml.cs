@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Velsavel.Products.AquaflexApp.Mobile.Resources.Styles;
 using Velsavel.Products.AquaflexApp.Mobile.ViewModels.Charts;
 
 

@@ -8,7 +8,6 @@ using Velsavel.Data;
 using System.Timers;
 using Xamarin.Velsavel;
 using Velsavel.Products.SI177;
-using Velsavel.Products.AquaflexApp.Mobile.Controllers;
 using Velsavel.Products.AquaflexApp.Mobile.Controls;
 using Velsavel.Products.AquaflexApp.Mobile.ViewModels;
 
@@ -69,23 +68,23 @@ namespace Velsavel.Products.AquaflexApp.Mobile.Views.Connect
 			settingsLayout.Children.Add (af2);
 
 			var analogConvertedMultiplierEntry = AppHelpers.MakeLabelEntryBinded (
-				labelText: L10n.Localize ("Connect_SettingAdvancedAnalogMul"),
-				entryBinding: new Binding ("Logger.AnalogConfiguration.ConvertedValueMultiplier", BindingMode.TwoWay),
-				entryHandler: (s, e) => {
+				title: L10n.Localize ("Connect_SettingAdvancedAnalogMul"),
+				binding: new Binding ("Logger.AnalogConfiguration.ConvertedValueMultiplier", BindingMode.TwoWay),
+				textChanged: (s, e) => {
 					_model.HaveSettingsChanged = true;
 				},
 				keyboard: Keyboard.Numeric);
 			analogConvertedMultiplierEntry.IsVisible = false;
 			settingsLayout.Children.Add(
 				AppHelpers.MakeSettingPickerItem(
-					title:  L10n.Localize ("Connect_SettingAdvancedAnalogType"),
+					label:  L10n.Localize ("Connect_SettingAdvancedAnalogType"),
 					description: "",
 					items: SI177LoggerOptions.AnalogSensorType.Keys,
-					selectedValue: new Binding(
+					itemTextBinding: new Binding(
 						path: "Logger.AnalogConfiguration.SensorType",
 						mode: BindingMode.TwoWay,
 						converter: new DictionaryValueToKeyConverter<string, ble_af_analogconfig_t.ble_af_airtempconfig_t_SensorType>(SI177LoggerOptions.AnalogSensorType)),
-					picherHandler: (s, e) => {
+					onclick: (s, e) => {
 						var picker = s as Picker;
 						var logger = _model.Logger;
 						if (logger != null) {
@@ -103,23 +102,23 @@ namespace Velsavel.Products.AquaflexApp.Mobile.Views.Connect
 			settingsLayout.Children.Add (analogConvertedMultiplierEntry);
 
 			var digitalMuliplierEntry = AppHelpers.MakeLabelEntryBinded (
-				labelText: L10n.Localize ("Connect_SettingAdvancedDigitalMul"),
-				entryBinding: new Binding ("Logger.DigitalConfiguration.ConvertedValueMultiplier", BindingMode.TwoWay),
-				entryHandler: (s, e) => {
+				title: L10n.Localize ("Connect_SettingAdvancedDigitalMul"),
+				binding: new Binding ("Logger.DigitalConfiguration.ConvertedValueMultiplier", BindingMode.TwoWay),
+				textChanged: (s, e) => {
 					_model.HaveSettingsChanged = true;;
 				},
 				keyboard: Keyboard.Numeric);
 			digitalMuliplierEntry.IsVisible = false;
 
 			var digitalTypeItem = AppHelpers.MakeSettingPickerItem (
-				title:  L10n.Localize ("Connect_SettingAdvancedDigitalType"),
+				label:  L10n.Localize ("Connect_SettingAdvancedDigitalType"),
 				description: "",
 				items: SI177LoggerOptions.DigitalSensorType.Keys,
-				selectedValue: new Binding (
+				itemTextBinding: new Binding (
 					path: "Logger.DigitalConfiguration.SensorType",
 					mode: BindingMode.OneWay,
 					converter: new DictionaryValueToKeyConverter<string, ble_af_digitalconfig_t.ble_af_raingaugeconfig_t_SensorType>(SI177LoggerOptions.DigitalSensorType)),
-				picherHandler: (s, e) => {
+				onclick: (s, e) => {
 					var picker = s as Picker;
 					var logger = _model.Logger;
 					if (logger != null) {
@@ -148,7 +147,7 @@ namespace Velsavel.Products.AquaflexApp.Mobile.Views.Connect
 					_model.HaveSettingsChanged = true;
 				}, 
 				pickerWidth: 150, 
-				pickerSetter: (s,e) => {
+				pickerBindingChanged: (s,e) => {
 					var picker = s as Picker;
 					var logger = _model.Logger;
 					if (logger != null) {

@@ -20,7 +20,7 @@ namespace Velsavel.Products.AquaflexApp.Mobile
         /// <returns></returns>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            return string.Empty;
+            return L10n.Localize((string)parameter);
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using Velsavel.Xamarin;
 using System;
 using System.Reflection;
 using System.Text;

@@ -15,6 +15,26 @@ namespace Velsavel.Products.AquaflexApp.Views
 {
     public class SettingsPageLayout : PageLayout
     {
+        public SettingsPageLayout ()
+            : base (L10n.Localize ("Title_Settings"), AppHelpers.GetImageSource ("Velsavel.Products.AquaflexApp.Images.gearicon128.png"))
+        {
+            backIcon = this.AddMenuItem ("Back", AppHelpers.GetImageSource ("Velsavel.Products.AquaflexApp.Images.iconBack64.png"), false, m => {
+                OnBackTapped (this, new EventArgs ());
+            });
+            temperatureUnitOptions = ValueUnitOptions.TemperatureUnitOptions.ToDictionary (q => q.Name, q => q.Unit);
+            rainfallUnitOptions = ValueUnitOptions.RainfallUnitOptions.ToDictionary (q => q.Name, q => q.Unit);
+
+            scrollLayout = layout = new ScrollWrapLayout {
+                HorizontalOptions = LayoutOptions.Fill,
+                VerticalOptions = LayoutOptions.FillAndExpand,
+            };
+            InitSettingsLayout ();
+            InitSensorListLayout ();
+            InitRemoveAllLayout ();
+            InitUploadLayout ();
+            ShowView (scrollLayout);
+        }
+
         public SettingsModel Model {
             get => model;
             set {
@@ -297,7 +317,7 @@ namespace Velsavel.Products.AquaflexApp.Views
                 scrollLayout.ForceLayout ();
                 layout.ForceLayout ();
                 using (var db = VelsavelApp.Current.OpenDbConnection ()) {
-                    db.DeleteSensorProfileAndRelated (sensor.Profile);
+                    db.DeleteSensorProfile (sensor.Profile);
                 }
                 Mobile.AppMessaging.Send("SensorProfilesRemoved", new SensorProfile[] { sensor.Profile });
             }

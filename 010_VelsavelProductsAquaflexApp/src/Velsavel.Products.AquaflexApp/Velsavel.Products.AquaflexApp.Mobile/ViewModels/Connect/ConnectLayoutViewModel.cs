@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 
 using Velsavel.Products;
-using Velsavel.Products.AquaflexApp.Mobile.Behaviours;
 using Velsavel.Products.AquaflexApp.Mobile.Views;
 
 namespace Velsavel.Products.AquaflexApp.Mobile.ViewModels.Connect {
