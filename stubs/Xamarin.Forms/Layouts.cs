@@ -424,7 +424,7 @@ namespace Xamarin.Forms
             public void Add(View view, Constraint xConstraint = null, Constraint yConstraint = null, Constraint widthConstraint = null, Constraint heightConstraint = null)
             {
                 layout.constraints[view] = new[] { xConstraint, yConstraint, widthConstraint, heightConstraint };
-                Add(view);
+                base.Add(view);
             }
         }
 

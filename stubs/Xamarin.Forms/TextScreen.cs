@@ -509,7 +509,10 @@ namespace Xamarin.Forms
             if (e is Image)
             {
                 var source = ((Image)e).Source;
-                Line(sb, depth, "image: " + (source == null ? "-" : source.Name), tappable ? e : null);
+                // a menu or page icon is named by its own title or its page's
+                var page = e.GetType().GetProperty("Page")?.GetValue(e);
+                var title = (page ?? e).GetType().GetProperty("Title")?.GetValue(page ?? e) as string;
+                Line(sb, depth, "image: " + (!string.IsNullOrEmpty(title) ? title : source == null ? "-" : source.Name), tappable ? e : null);
                 return;
             }
             if (e is ActivityIndicator)

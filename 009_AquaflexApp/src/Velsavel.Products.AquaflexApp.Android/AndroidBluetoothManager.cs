@@ -15,7 +15,6 @@ using Android.Bluetooth;
 
 using Velsavel.Products.AquaflexApp.Mobile;
 
-using VelsavelApp.Droid;
 
 using Xamarin.Forms;
 using System.Threading.Tasks;

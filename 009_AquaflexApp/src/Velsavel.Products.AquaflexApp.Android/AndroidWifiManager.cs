@@ -14,7 +14,6 @@ using Android.Support.V4.Net;
 
 using Velsavel.Products.AquaflexApp.Mobile;
 
-using VelsavelApp.Droid;
 
 using Xamarin.Forms;
 using System.Threading.Tasks;

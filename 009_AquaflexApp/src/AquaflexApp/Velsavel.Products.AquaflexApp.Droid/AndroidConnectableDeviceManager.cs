@@ -14,7 +14,6 @@ using Android.Util;
 
 using Velsavel.Data;
 using Velsavel.Products.AquaflexApp;
-using Velsavel.Products.Loader;
 
 using Debug = Velsavel.Debug;
 using WLAN = Android.Net.Wifi;

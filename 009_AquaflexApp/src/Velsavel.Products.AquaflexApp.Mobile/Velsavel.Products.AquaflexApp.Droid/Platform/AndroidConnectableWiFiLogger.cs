@@ -318,9 +318,9 @@ namespace Velsavel.Products.AquaflexApp.Droid
 
                 SetDownloadProgress(90);
 
-                if (chartProfile != null && AppHelpers.MainView != null)
+                if (chartProfile != null && AquaflexApp.AppHelpers.MainView != null)
                 {
-                    AppHelpers.MainView.ChartsPage.ShowChartProfile(chartProfile);
+                    AquaflexApp.AppHelpers.MainView.ChartsPage.ShowChartProfile(chartProfile);
                 }
             }
 
