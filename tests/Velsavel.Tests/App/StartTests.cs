@@ -1,0 +1,49 @@
+using System.Linq;
+using Velsavel.Products.AquaflexApp;
+using Velsavel.Products.AquaflexApp.Mobile.Views;
+using Xamarin.Forms;
+using Xamarin.Velsavel.Controls;
+using Xunit;
+
+namespace Velsavel.Tests.App
+{
+    [Collection("App")]
+    public class StartTests
+    {
+        [Fact]
+        public void StartReachesTheMainLayoutWithItsFourPages()
+        {
+            var screen = AppRunner.Start();
+
+            Assert.Contains("image: Charts", screen);
+            Assert.Contains("Welcome to Aquaflex", screen);
+            var master = AppHelpers.MainView;
+            Assert.Equal(new[] { "Charts", "Connect", "Settings", "Help" }, master.Children.OfType<IPageLayout>().Select(q => q.Title));
+            using (var db = VelsavelApp.Current.OpenDbConnection())
+            {
+                Assert.True(db.TableExists("AquaflexLoggerProfile"));
+            }
+        }
+
+        [Fact]
+        public void TappingAPageIconShowsThatPage()
+        {
+            AppRunner.Start();
+
+            var help = AppRunner.Tap("image: Help");
+            Assert.Contains("web: Aquaflex Help", help);
+            Assert.Contains("Version 1.00", help);
+
+            var settings = AppRunner.Tap("image: Settings");
+            Assert.Contains("picker: Celsius", settings);
+            Assert.DoesNotContain("web: Aquaflex Help", settings);
+        }
+
+        [Fact]
+        public void TheTextsAreInEnglish()
+        {
+            Assert.Equal("Download", L10n.Localize("Label_Download"));
+            Assert.Equal("Connect_NoSuchKey", L10n.Localize("Connect_NoSuchKey"));
+        }
+    }
+}
