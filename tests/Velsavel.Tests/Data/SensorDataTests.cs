@@ -132,6 +132,17 @@ namespace Velsavel.Tests.Data
             }
         }
 
+        [Fact]
+        public void WebChartModelShowsTheRecordsOfASensorProfile()
+        {
+            var profile = new SensorProfile { Uid = "1770011", Name = "Paddock 1", DataType = typeof(AquaflexData).FullName };
+            var model = AquaflexRecords().MakeChartModel(profile);
+
+            Assert.Equal("Aquaflex", model.Type);
+            Assert.Equal(new[] { 3, 3 }, model.Sensors.Select(q => q.Data.Count));
+            Assert.Equal(12.5, model.Sensors[1].Data[0].value);
+        }
+
         [Theory]
         [InlineData(AquaflexSoilType.Sandy, 15.2, 14.2, 13.52)]
         [InlineData(AquaflexSoilType.Clay, 15.2, 14.2, 17.21)]

@@ -91,10 +91,10 @@ namespace Velsavel.Data
             if (sp != null)
             {
                 typeDetails = sp.GetDataType().GetTypeDetails();
-                dataType = sp.Type;
+                dataType = sp.DataType;
                 chartModel.Id = sp.Uid;
 
-                chartModel.Type = sp.Type.Split('.').Last().Replace("Data", "");
+                chartModel.Type = sp.DataType.Split('.').Last().Replace("Data", "");
                 chartModel.Name = sp.Name;
             }
             else {
