@@ -49,7 +49,7 @@ namespace ServiceStack
                 {
                     var body = res.Content.ReadAsStringAsync().Result;
                     if (!res.IsSuccessStatusCode)
-                        throw new WebServiceException(res.StatusCode, body);
+                        throw new WebServiceException(res.StatusCode, res.ReasonPhrase, body);
                     if (typeof(T) == typeof(string))
                         return (T)(object)body;
                     return body.FromJson<T>();
@@ -65,14 +65,41 @@ namespace ServiceStack
 
     public class WebServiceException : Exception
     {
-        public WebServiceException(HttpStatusCode status, string body)
-            : base(status + ": " + body)
+        // As ServiceStack's: the message of the error response's ResponseStatus, else the status description
+        public WebServiceException(HttpStatusCode status, string statusDescription, string body)
+            : base(ErrorResponse.MessageOf(body) ?? statusDescription ?? status.ToString())
         {
             StatusCode = (int)status;
+            StatusDescription = statusDescription;
             ResponseBody = body;
         }
 
         public int StatusCode { get; private set; }
+        public string StatusDescription { get; private set; }
         public string ResponseBody { get; private set; }
+
+        class ErrorResponse
+        {
+            public ErrorStatus ResponseStatus { get; set; }
+
+            public static string MessageOf(string body)
+            {
+                try
+                {
+                    var status = body != null && body.TrimStart().StartsWith("{") ? body.FromJson<ErrorResponse>().ResponseStatus : null;
+                    return status == null || string.IsNullOrEmpty(status.Message) ? null : status.Message;
+                }
+                catch (Exception)
+                {
+                    return null;
+                }
+            }
+        }
+
+        class ErrorStatus
+        {
+            public string ErrorCode { get; set; }
+            public string Message { get; set; }
+        }
     }
 }
