@@ -403,8 +403,9 @@ namespace Xamarin.Forms
 
         public static Constraint Constant(double size) { return new Constraint { measure = p => size }; }
         public static Constraint RelativeToParent(Func<RelativeLayout, double> measure) { return new Constraint { measure = measure }; }
-        public static Constraint RelativeToView(View view, Func<RelativeLayout, View, double> measure) { return new Constraint { measure = p => measure(p, view) }; }
+        public static Constraint RelativeToView(View view, Func<RelativeLayout, View, double> measure) { return new Constraint { measure = p => measure(p, view), RelativeTo = view }; }
 
+        internal View RelativeTo { get; private set; }
         internal double Compute(RelativeLayout parent) { return measure(parent); }
     }
 
@@ -432,6 +433,20 @@ namespace Xamarin.Forms
 
         public new IRelativeList<View> Children { get { return (IRelativeList<View>)InternalChildren; } }
 
+        // as Xamarin.Forms does: a child placed relative to a sibling is solved after that sibling
+        IEnumerable<View> ChildrenInSolveOrder()
+        {
+            var left = Children.Where(v => v.IsVisible).ToList();
+            var solved = new List<View>();
+            while (left.Count > 0)
+            {
+                var next = left.FirstOrDefault(v => !constraints.ContainsKey(v) || constraints[v].All(c => c == null || c.RelativeTo == null || !left.Contains(c.RelativeTo) || c.RelativeTo == v)) ?? left[0];
+                left.Remove(next);
+                solved.Add(next);
+            }
+            return solved;
+        }
+
         Rectangle ChildBounds(View child, double width, double height)
         {
             Constraint[] c;
@@ -450,7 +465,7 @@ namespace Xamarin.Forms
         protected override SizeRequest OnMeasure(double widthConstraint, double heightConstraint)
         {
             double w = 0, h = 0;
-            foreach (var child in Children.Where(v => v.IsVisible))
+            foreach (var child in ChildrenInSolveOrder())
             {
                 var b = ChildBounds(child, widthConstraint, heightConstraint);
                 w = Math.Max(w, b.Right);
@@ -461,7 +476,7 @@ namespace Xamarin.Forms
 
         protected override void LayoutChildren(double x, double y, double width, double height)
         {
-            foreach (var child in Children.Where(v => v.IsVisible))
+            foreach (var child in ChildrenInSolveOrder())
             {
                 var b = ChildBounds(child, width, height);
                 child.Arrange(new Rectangle(x + b.X, y + b.Y, b.Width, b.Height));

@@ -1,5 +1,5 @@
 // Stand-in for OxyPlot.Xamarin.Forms' PlotView (the NuGet package needs the real Xamarin.Forms): a view holding
-// an OxyPlot PlotModel, shown on the text screen as the model's title, axes and series.
+// an OxyPlot PlotModel, shown on the text screen as the model's title, axes (their shown range), series and lines.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -36,10 +36,13 @@ namespace OxyPlot.Xamarin.Forms
                 yield return "plot: (no model)";
                 yield break;
             }
+            // as the renderer does before it draws: the axes get their shown range
+            lock (model.SyncRoot)
+                ((IPlotModel)model).Update(true);
             yield return "plot: " + model.Title;
             bool dateX = model.Axes.Any(a => a is DateTimeAxis && (a.Position == AxisPosition.Bottom || a.Position == AxisPosition.Top));
             foreach (var axis in model.Axes)
-                yield return "axis " + axis.Position + " " + axis.Title + ": " + Format(axis.Minimum, axis is DateTimeAxis) + " .. " + Format(axis.Maximum, axis is DateTimeAxis);
+                yield return "axis " + axis.Position + " " + axis.Title + ": " + Format(axis.ActualMinimum, axis is DateTimeAxis) + " .. " + Format(axis.ActualMaximum, axis is DateTimeAxis);
             foreach (var series in model.Series)
             {
                 var points = series is DataPointSeries ? ((DataPointSeries)series).Points : null;
@@ -53,6 +56,8 @@ namespace OxyPlot.Xamarin.Forms
                     text += ": 0 points";
                 yield return text;
             }
+            foreach (var line in model.Annotations.OfType<OxyPlot.Annotations.LineAnnotation>())
+                yield return "line " + line.Text + ": " + (line.Type == OxyPlot.Annotations.LineAnnotationType.Vertical ? "x = " + Format(line.X, dateX) : "y = " + Format(line.Y, false));
         }
     }
 }

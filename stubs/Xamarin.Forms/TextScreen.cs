@@ -286,8 +286,12 @@ namespace Xamarin.Forms
                         result = "no entry " + n;
                     else
                     {
+                        // typed as on the phone's keyboard: the old text cleared, then one change per key
                         entry.Focus();
-                        entry.Text = arg ?? "";
+                        if (!string.IsNullOrEmpty(entry.Text))
+                            entry.Text = "";
+                        for (int i = 1; i <= (arg ?? "").Length; i++)
+                            entry.Text = arg.Substring(0, i);
                         entry.SendCompleted();
                         entry.Unfocus();
                     }
