@@ -1,4 +1,4 @@
-// Stand-in for ServiceStack.Interfaces' RouteAttribute and IReturn<T> (not served here).
+// Stand-in for ServiceStack.Interfaces' RouteAttribute, IReturn<T> and RuntimeSerializableAttribute (not served here).
 using System;
 
 namespace ServiceStack
@@ -14,4 +14,8 @@ namespace ServiceStack
 
     public interface IReturn { }
     public interface IReturn<T> : IReturn { }
+
+    // lets ServiceStack.Text read a type named by "__type" in JSON (it checks the attribute by name)
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct, Inherited = true)]
+    public class RuntimeSerializableAttribute : Attribute { }
 }

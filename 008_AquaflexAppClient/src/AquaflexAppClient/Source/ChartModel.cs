@@ -125,6 +125,7 @@ namespace Velsavel.Products.AquaflexApp.Models
 	/// <summary>
 	/// A chart trace bound to a sensor profile
 	/// </summary>
+	[ServiceStack.RuntimeSerializable]
 	public class SensorChartTrace : ChartProfileTrace
 	{
 		public SensorChartTrace()
@@ -210,6 +211,7 @@ namespace Velsavel.Products.AquaflexApp.Models
 	/// <summary>
 	/// A static chart trace
 	/// </summary>
+	[ServiceStack.RuntimeSerializable]
 	public class StaticChartTrace : ChartProfileStaticTrace
 	{
 		public StaticChartTrace()

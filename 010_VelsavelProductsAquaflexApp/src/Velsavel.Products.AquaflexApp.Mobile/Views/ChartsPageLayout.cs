@@ -349,7 +349,7 @@ namespace Velsavel.Products.AquaflexApp.Views
 						SetChartModel(m);
 						Device.BeginInvokeOnMainThread(() =>
 						{
-							ShowView(chartlayout);
+							ShowView(GetChartList().Count > 0 ? chartlayout : nochartslayout);
 						});
 					}
 				}
@@ -401,8 +401,7 @@ namespace Velsavel.Products.AquaflexApp.Views
 				{
 					cp = new ChartProfile();
 					SaveChartModeToProfile(tm, cp);
-					tm.Profile = cp;
-					SetChartModel(tm);
+					SetChartModel(LoadChartProfileToChartModel(cp, true));
 				}
 			}
 			ShowView(chartlayout);
