@@ -212,10 +212,14 @@ namespace Xamarin.Forms
 
     public class DatePicker : View
     {
-        public static readonly BindableProperty DateProperty = P.Create<DatePicker>("Date", typeof(DateTime), DateTime.Today, false,
-            (b, o, n) => { var d = (DatePicker)b; if (d.DateSelected != null) d.DateSelected(d, new DateChangedEventArgs((DateTime)o, (DateTime)n)); }, BindingMode.TwoWay);
-        public static readonly BindableProperty MinimumDateProperty = P.Create<DatePicker>("MinimumDate", typeof(DateTime), new DateTime(1900, 1, 1));
-        public static readonly BindableProperty MaximumDateProperty = P.Create<DatePicker>("MaximumDate", typeof(DateTime), new DateTime(2100, 12, 31));
+        // as in Xamarin.Forms: the date is a day (no time) between MinimumDate and MaximumDate
+        public static readonly BindableProperty DateProperty = BindableProperty.Create("Date", typeof(DateTime), typeof(DatePicker), DateTime.Today, BindingMode.TwoWay, null,
+            (b, o, n) => { var d = (DatePicker)b; if (d.DateSelected != null) d.DateSelected(d, new DateChangedEventArgs((DateTime)o, (DateTime)n)); }, null,
+            (b, v) => { var d = (DatePicker)b; var day = ((DateTime)v).Date; return day > d.MaximumDate ? d.MaximumDate : day < d.MinimumDate ? d.MinimumDate : day; });
+        public static readonly BindableProperty MinimumDateProperty = BindableProperty.Create("MinimumDate", typeof(DateTime), typeof(DatePicker), new DateTime(1900, 1, 1), BindingMode.OneWay, null, null, null,
+            (b, v) => { var d = (DatePicker)b; var day = ((DateTime)v).Date; if (d.Date < day) d.Date = day; return day; });
+        public static readonly BindableProperty MaximumDateProperty = BindableProperty.Create("MaximumDate", typeof(DateTime), typeof(DatePicker), new DateTime(2100, 12, 31), BindingMode.OneWay, null, null, null,
+            (b, v) => { var d = (DatePicker)b; var day = ((DateTime)v).Date; if (d.Date > day) d.Date = day; return day; });
         public static readonly BindableProperty FormatProperty = P.Create<DatePicker>("Format", typeof(string), "d");
         public static readonly BindableProperty TextColorProperty = P.Create<DatePicker>("TextColor", typeof(Color), Color.Default);
 
