@@ -804,7 +804,7 @@ namespace Velsavel.Products.AquaflexApp.Views
             emailbutton.Clicked += (s, e) => 
             {
                 Task.Run(() => {
-                    ExportChartToEmail(shareFromPicker.Date, shareToPicker.Date);
+                    ExportChartToEmail(shareFromPicker.Date, shareToPicker.Date.AddDays(1)); // the To day included
                 }).ContinueWith(task =>
                 {
                     task.HandleExceptions();
@@ -814,7 +814,7 @@ namespace Velsavel.Products.AquaflexApp.Views
             filebutton.Clicked += (s, e) =>
             {
                 Task.Run(() => {
-                    ExportChartToFile(shareFromPicker.Date, shareToPicker.Date);
+                    ExportChartToFile(shareFromPicker.Date, shareToPicker.Date.AddDays(1)); // the To day included
                 }).ContinueWith(task =>
                 {
                     task.HandleExceptions();
