@@ -198,14 +198,15 @@ namespace Velsavel.Products.AquaflexApp.Views
 						{
 							model.RemoveSensor(trace);
 						}
+						// counted once they are removed
+						if (model.SensorTraceCount == 0)
+						{
+							var m = LoadChartProfileToChartModel(null);
+							SetChartModel(m);
+							ShowView(chartlayout);
+						}
 					});
 
-				}
-				if (model.SensorTraceCount == 0)
-				{
-					var m = LoadChartProfileToChartModel(null);
-					SetChartModel(m);
-					ShowView(chartlayout);
 				}
 			}
 		}
