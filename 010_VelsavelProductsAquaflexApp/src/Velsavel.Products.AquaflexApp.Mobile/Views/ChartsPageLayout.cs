@@ -198,14 +198,15 @@ namespace Velsavel.Products.AquaflexApp.Views
 						{
 							model.RemoveSensor(trace);
 						}
+						// counted once they are removed
+						if (model.SensorTraceCount == 0)
+						{
+							var m = LoadChartProfileToChartModel(null);
+							SetChartModel(m);
+							ShowView(chartlayout);
+						}
 					});
 
-				}
-				if (model.SensorTraceCount == 0)
-				{
-					var m = LoadChartProfileToChartModel(null);
-					SetChartModel(m);
-					ShowView(chartlayout);
 				}
 			}
 		}
@@ -349,7 +350,7 @@ namespace Velsavel.Products.AquaflexApp.Views
 						SetChartModel(m);
 						Device.BeginInvokeOnMainThread(() =>
 						{
-							ShowView(chartlayout);
+							ShowView(GetChartList().Count > 0 ? chartlayout : nochartslayout);
 						});
 					}
 				}
@@ -401,8 +402,7 @@ namespace Velsavel.Products.AquaflexApp.Views
 				{
 					cp = new ChartProfile();
 					SaveChartModeToProfile(tm, cp);
-					tm.Profile = cp;
-					SetChartModel(tm);
+					SetChartModel(LoadChartProfileToChartModel(cp, true));
 				}
 			}
 			ShowView(chartlayout);
@@ -805,7 +805,7 @@ namespace Velsavel.Products.AquaflexApp.Views
             emailbutton.Clicked += (s, e) => 
             {
                 Task.Run(() => {
-                    ExportChartToEmail(shareFromPicker.Date, shareToPicker.Date);
+                    ExportChartToEmail(shareFromPicker.Date, shareToPicker.Date.AddDays(1)); // the To day included
                 }).ContinueWith(task =>
                 {
                     task.HandleExceptions();
@@ -815,7 +815,7 @@ namespace Velsavel.Products.AquaflexApp.Views
             filebutton.Clicked += (s, e) =>
             {
                 Task.Run(() => {
-                    ExportChartToFile(shareFromPicker.Date, shareToPicker.Date);
+                    ExportChartToFile(shareFromPicker.Date, shareToPicker.Date.AddDays(1)); // the To day included
                 }).ContinueWith(task =>
                 {
                     task.HandleExceptions();
