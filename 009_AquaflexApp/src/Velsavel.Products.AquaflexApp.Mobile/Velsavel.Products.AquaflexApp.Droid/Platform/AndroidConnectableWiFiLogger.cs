@@ -51,7 +51,7 @@ namespace Velsavel.Products.AquaflexApp.Droid
             this.Serial = _wifiAdapterSerial;
             this.Name = "WiFi " + _wifiAdapterSerial;
             this.ConnectionType = "WiFi";
-            this.State = ConnectableDeviceState.Idle;
+            this.State = ConnectableDeviceState.Scanned;
 
             _connectWaitHandle = new ManualResetEvent(false);
         }
@@ -231,6 +231,11 @@ namespace Velsavel.Products.AquaflexApp.Droid
             this.TryResetLogging(this.connectedProduct);
         }
 
+        protected override void SetLoggingInterval(int value)
+        {
+            this.LoggingInterval = value;
+        }
+
         protected override SensorDataCollection DownloadData(CancellationToken cancelToken, DateTime? from = null, DateTime? to = null)
         {
             SetDownloadProgress(0);
@@ -313,6 +318,7 @@ namespace Velsavel.Products.AquaflexApp.Droid
                             Uid = profile.Uid,
                             DataIndex = 1
                         });
+                        db.Save(chartProfile);
                     }
                 }
 
@@ -324,7 +330,7 @@ namespace Velsavel.Products.AquaflexApp.Droid
                 }
             }
 
-            this.LoggerState = ConnectableLoggerState.Finished;
+            this.LoggerState = dictionary.Values.Any(q => q.Count > 0) ? ConnectableLoggerState.Finished : ConnectableLoggerState.UpToDate;
             return dictionary;
         }
 
@@ -500,16 +506,10 @@ namespace Velsavel.Products.AquaflexApp.Droid
                     logInterval = 5;
                 }
 
-                var tim = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0, DateTime.Now.Kind);
-                while (tim < DateTime.Now)
-                {
-                    tim = tim.AddMinutes(logInterval);
-                }
-
                 if (pConObj.WakeSensor())
                 {
                     pConObj.LoggingInterval = logInterval;
-                    pConObj.Date = tim;
+                    pConObj.Date = DateTime.Now;
                     pConObj.ResetLogging();
 
                     this.TimeInLogger = (pCon as SI95ProductConnector).GetTime();

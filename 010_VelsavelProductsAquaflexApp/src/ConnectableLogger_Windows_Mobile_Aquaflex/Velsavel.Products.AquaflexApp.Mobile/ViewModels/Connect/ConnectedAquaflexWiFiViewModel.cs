@@ -38,7 +38,7 @@ namespace Velsavel.Products.AquaflexApp.Mobile.ViewModels.Connect
             get
             {
                 var state = _connectedLogger.LoggerState;
-                return (state >= ConnectableLoggerState.Idle && state < ConnectableLoggerState.Complete)
+                return (state > ConnectableLoggerState.Idle && state < ConnectableLoggerState.Complete)
                     || state == ConnectableLoggerState.DisconnectingFromLogger
                     || state == ConnectableLoggerState.DownloadCanceling;
             }
