@@ -403,6 +403,10 @@ namespace Velsavel.Products.SI95
             {
                 from = _configblk.LogStartDate;
             }
+            else
+            {
+                from = from.Value.AddMinutes(_configblk.LogIntervalMinutes);
+            }
             if (to == null || to > _configblk.LogEndDate)
             {
                 to = _configblk.LogEndDate;
