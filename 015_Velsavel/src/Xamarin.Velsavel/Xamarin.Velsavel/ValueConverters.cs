@@ -38,6 +38,8 @@ namespace Xamarin.Velsavel
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
+            if (value is IConvertible && !(value is TValue) && !typeof(TValue).IsEnum)
+                value = System.Convert.ChangeType(value, typeof(TValue), CultureInfo.InvariantCulture);
             return dictionary.Values.ToList().FindIndex(v => Equals(v, value));
         }
 
