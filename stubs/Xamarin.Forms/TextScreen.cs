@@ -302,7 +302,12 @@ namespace Xamarin.Forms
                         if (index < 0)
                             result = "no item " + arg + " in picker " + n;
                         else
+                        {
+                            // as Android's picker dialog: focused while open, unfocused when closed
+                            picker.Focus();
                             picker.SelectedIndex = index;
+                            picker.Unfocus();
+                        }
                     }
                     break;
                 case "toggle":
