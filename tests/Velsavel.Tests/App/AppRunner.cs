@@ -38,6 +38,9 @@ namespace Velsavel.Tests.App
                 Phone.LoadDevices(file);
             }
             Android.App.Application.Context = new Android.App.Application();
+            // a new process: no services (the device manager and its loggers) from an earlier start
+            ((System.Collections.IDictionary)typeof(DependencyService).GetField("instances", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            typeof(Velsavel.Products.AquaflexApp.AppHelpers).GetField("connectableDeviceManager", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
             SynchronizationContext.SetSynchronizationContext(null);
             Device.SetMainThread();
@@ -81,6 +84,18 @@ namespace Velsavel.Tests.App
             Assert.True(line != null, "no [n] line with \"" + text + "\" on the screen:\n" + screen);
             var n = Regex.Match(line, @"\[(\d+)\]").Groups[1].Value;
             return Do(verb + " " + n + (value != null ? " " + value : ""));
+        }
+
+        /// <summary>
+        /// Touches the row (the nearest numbered line above) holding the text
+        /// </summary>
+        public static string TapRow(string text)
+        {
+            var lines = TextScreen.Render().Split('\n').ToList();
+            var at = lines.FindIndex(q => q.Contains(text));
+            Assert.True(at >= 0, "no \"" + text + "\" on the screen");
+            var row = lines.Take(at + 1).Last(q => Regex.IsMatch(q, @"^\s*\[\d+\]"));
+            return Do("tap " + Regex.Match(row, @"\[(\d+)\]").Groups[1].Value);
         }
     }
 }
