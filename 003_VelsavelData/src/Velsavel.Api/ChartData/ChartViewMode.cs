@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Velsavel.Data.Types;
+using Velsavel.Data.Charting;
 
 namespace Velsavel.Data.Models
 {
