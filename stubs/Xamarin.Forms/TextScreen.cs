@@ -206,10 +206,12 @@ namespace Xamarin.Forms
         static void PrintIfChanged(bool force)
         {
             ranSinceRender = false;
+            // reprinted when the page, its touchable elements or the alert change, not for each changed value
             var text = Render();
-            if (force || text != lastPrinted)
+            var shape = string.Join("\n", text.Split('\n').Where(q => Regex.IsMatch(q, @"^\s*(\[\d+\]|===|!!)")));
+            if (force || shape != lastPrinted)
             {
-                lastPrinted = text;
+                lastPrinted = shape;
                 Print(text);
             }
         }
@@ -264,7 +266,7 @@ namespace Xamarin.Forms
                 case "show":
                     result = Render();
                     if (print)
-                        Print(lastPrinted = result);
+                        Print(result);
                     return result;
                 case "quit":
                     stop = true;
