@@ -1,4 +1,8 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Text;
 using Velsavel.Products.AquaflexApp;
 using Velsavel.Products.AquaflexApp.Mobile.Views;
 using Xamarin.Forms;
@@ -22,6 +26,32 @@ namespace Velsavel.Tests.App
             using (var db = VelsavelApp.Current.OpenDbConnection())
             {
                 Assert.True(db.TableExists("AquaflexLoggerProfile"));
+            }
+        }
+
+        [Fact]
+        public void HostStartsTheAppThroughItsMainActivity()
+        {
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "AndroidHost.dll") + " " + Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()))
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            using (var host = Process.Start(start))
+            {
+                var screen = new StringBuilder();
+                var reading = System.Threading.Tasks.Task.Run(() => {
+                    string line;
+                    while (!screen.ToString().Contains("image: Help") && (line = host.StandardOutput.ReadLine()) != null)
+                        screen.AppendLine(line);
+                });
+                if (!reading.Wait(30000))
+                    host.Kill();
+                host.StandardInput.WriteLine("quit");
+                Assert.True(host.WaitForExit(20000));
+
+                Assert.Contains("=== StartupPage ===", screen.ToString());
+                Assert.Contains("[1] image: Charts", screen.ToString());
             }
         }
 
