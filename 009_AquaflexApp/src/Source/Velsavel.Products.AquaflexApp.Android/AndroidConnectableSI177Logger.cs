@@ -23,6 +23,8 @@ namespace Velsavel.Products.AquaflexApp.Droid
         private ManualResetEvent _disconnectWaitHandle;
         private ManualResetEvent _readCharacteristicReset;
         private ManualResetEvent _writeCharacteristicReset;
+        // the GATT answers one request at a time: the heartbeat's reads wait for the download's
+        private readonly object _gattRequestLock = new object();
 
         private BluetoothManager _manager;
         private BluetoothDevice _device;
@@ -153,15 +155,18 @@ namespace Velsavel.Products.AquaflexApp.Droid
                 return false;
             }
 
-            ch.SetValue(value);
-
-            _writeCharacteristicReset.Reset();
-            Device.BeginInvokeOnMainThread(() =>
+            lock (_gattRequestLock)
             {
-                gatt.WriteCharacteristic(ch);
-            });
+                ch.SetValue(value);
 
-            return _writeCharacteristicReset.WaitOne(800);
+                _writeCharacteristicReset.Reset();
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    gatt.WriteCharacteristic(ch);
+                });
+
+                return _writeCharacteristicReset.WaitOne(800);
+            }
         }
 
         public override byte[] ReadCharacteristic(string uuid)
@@ -180,15 +185,18 @@ namespace Velsavel.Products.AquaflexApp.Droid
                 return v;
             }
 
-            _readCharacteristicReset.Reset();
-            Device.BeginInvokeOnMainThread(() =>
+            lock (_gattRequestLock)
             {
-                gatt.ReadCharacteristic(ch);
-            });
+                _readCharacteristicReset.Reset();
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    gatt.ReadCharacteristic(ch);
+                });
 
-            if (_readCharacteristicReset.WaitOne(800))
-            {
-                v = ch.GetValue();
+                if (_readCharacteristicReset.WaitOne(800))
+                {
+                    v = ch.GetValue();
+                }
             }
 
             return v;
