@@ -1,9 +1,10 @@
 // Stand-in for the phone around Mono.Android: its storage folders, the devices in radio range and
 // the threads Android answers on. The host sets it up; the Android classes below use it.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading.Tasks;
+using System.Threading;
 using Velsavel.Stubs.Devices;
 
 namespace Velsavel.Stubs
@@ -76,28 +77,38 @@ namespace Velsavel.Stubs
         }
     }
 
-    /// <summary>Runs actions one at a time, in order, on thread-pool threads, after the caller returns.</summary>
+    /// <summary>Runs actions one at a time, in order, on a thread of its own, after the caller returns
+    /// (as Android answers on its binder threads: the callbacks never wait for the .NET thread pool).</summary>
     public class SerialQueue
     {
-        Task _last = Task.CompletedTask;
+        readonly BlockingCollection<Tuple<DateTime, Action>> _actions = new BlockingCollection<Tuple<DateTime, Action>>();
 
-        public void Post(Action action, int delayMs = 0)
+        public SerialQueue()
         {
-            lock (this)
+            var thread = new Thread(() =>
             {
-                _last = _last.ContinueWith(async t =>
+                foreach (var item in _actions.GetConsumingEnumerable())
                 {
-                    await Task.Delay(Math.Max(delayMs, 1));
+                    var wait = item.Item1 - DateTime.UtcNow;
+                    if (wait > TimeSpan.Zero)
+                        Thread.Sleep(wait);
                     try
                     {
-                        action();
+                        item.Item2();
                     }
                     catch (Exception ex)
                     {
                         Phone.Log("stand-in: callback failed: {0}", ex);
                     }
-                }, TaskScheduler.Default).Unwrap();
-            }
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        public void Post(Action action, int delayMs = 0)
+        {
+            _actions.Add(Tuple.Create(DateTime.UtcNow.AddMilliseconds(Math.Max(delayMs, 1)), action));
         }
     }
 }
