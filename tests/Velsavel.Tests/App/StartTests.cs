@@ -70,6 +70,17 @@ namespace Velsavel.Tests.App
         }
 
         [Fact]
+        public void BackKeyReachesTheShownPage()
+        {
+            AppRunner.Start();
+
+            Assert.Contains("Chart name", AppRunner.Tap("image: Add"));
+            var back = AppRunner.Do("back");
+            Assert.DoesNotContain("Chart name", back);
+            Assert.Contains("image: Add", back);
+        }
+
+        [Fact]
         public void TheTextsAreInEnglish()
         {
             Assert.Equal("Download", L10n.Localize("Label_Download"));

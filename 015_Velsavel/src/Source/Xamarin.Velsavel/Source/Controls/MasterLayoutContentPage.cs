@@ -93,6 +93,15 @@ namespace Xamarin.Velsavel.Controls
 
 		}
 
+		protected override bool OnBackButtonPressed () {
+			var master = this.Content as PageMasterLayout;
+			if (master == null)
+				return base.OnBackButtonPressed ();
+
+			master.OnHandleBackButtonPress ();
+			return true;
+		}
+
 		protected override void OnChildAdded (Element child) {
 			base.OnChildAdded (child);
 		}
