@@ -162,6 +162,25 @@ namespace Xamarin.Forms
         bool explicitStyle;
         Style implicitStyle;
         internal bool LayoutDirty = true;
+        bool inLayout;
+
+        // One layout pass of a page or layout: its children in its size less its padding, never re-entered
+        internal bool LayoutChildrenWithin(Thickness p, Action<double, double, double, double> layoutChildren)
+        {
+            LayoutDirty = false;
+            if (inLayout || Width <= 0 || Height <= 0)
+                return false;
+            inLayout = true;
+            try
+            {
+                layoutChildren(p.Left, p.Top, Math.Max(0, Width - p.HorizontalThickness), Math.Max(0, Height - p.VerticalThickness));
+            }
+            finally
+            {
+                inLayout = false;
+            }
+            return true;
+        }
 
         public event EventHandler<FocusEventArgs> Focused;
         public event EventHandler<FocusEventArgs> Unfocused;

@@ -19,7 +19,6 @@ namespace Xamarin.Forms
             propertyChanged: (b, o, n) => ((Layout)b).InvalidateLayout());
         public static readonly BindableProperty IsClippedToBoundsProperty = BindableProperty.Create("IsClippedToBounds", typeof(bool), typeof(Layout), false);
 
-        bool inLayout;
 
         public event EventHandler LayoutChanged;
 
@@ -99,19 +98,13 @@ namespace Xamarin.Forms
 
         protected void UpdateChildrenLayout()
         {
-            LayoutDirty = false;
-            if (inLayout || Width <= 0 || Height <= 0 || !IsVisible || LogicalChildren.Count == 0)
+            if (!IsVisible || LogicalChildren.Count == 0)
+            {
+                LayoutDirty = false;
                 return;
-            inLayout = true;
-            try
-            {
-                var p = Padding;
-                LayoutChildren(p.Left, p.Top, Math.Max(0, Width - p.HorizontalThickness), Math.Max(0, Height - p.VerticalThickness));
             }
-            finally
-            {
-                inLayout = false;
-            }
+            if (!LayoutChildrenWithin(Padding, LayoutChildren))
+                return;
             var handler = LayoutChanged;
             if (handler != null)
                 handler(this, EventArgs.Empty);

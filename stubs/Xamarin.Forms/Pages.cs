@@ -72,7 +72,6 @@ namespace Xamarin.Forms
         public static readonly BindableProperty IsBusyProperty = BindableProperty.Create("IsBusy", typeof(bool), typeof(Page), false);
         public static readonly BindableProperty BackgroundImageProperty = BindableProperty.Create("BackgroundImage", typeof(string), typeof(Page), null);
 
-        bool inLayout;
 
         public string Title { get { return (string)GetValue(TitleProperty); } set { SetValue(TitleProperty, value); } }
         public Thickness Padding { get { return (Thickness)GetValue(PaddingProperty); } set { SetValue(PaddingProperty, value); } }
@@ -134,19 +133,8 @@ namespace Xamarin.Forms
 
         protected void UpdateChildrenLayout()
         {
-            LayoutDirty = false;
-            if (inLayout || Width <= 0 || Height <= 0)
+            if (!LayoutChildrenWithin(Padding, LayoutChildren))
                 return;
-            inLayout = true;
-            try
-            {
-                var p = Padding;
-                LayoutChildren(p.Left, p.Top, Math.Max(0, Width - p.HorizontalThickness), Math.Max(0, Height - p.VerticalThickness));
-            }
-            finally
-            {
-                inLayout = false;
-            }
             var handler = LayoutChanged;
             if (handler != null)
                 handler(this, EventArgs.Empty);
