@@ -11,7 +11,7 @@ namespace Velsavel.Tests.App
     public class ConnectTests
     {
         const string Si177 = @"{ ""devices"": [ { ""kind"": ""SI177"", ""serial"": ""177901"", ""interval"": 900, ""logging"": false,
-            ""aquaflex1"": { ""serial"": ""1779011"", ""soilType"": 1 }, ""analog"": { ""type"": 1 },
+            ""aquaflex1"": { ""serial"": ""1779011"", ""soilType"": 1 }, ""analog"": { ""type"": 1, ""scaler"": -2, ""multiplier"": 25 },
             ""generate"": { ""count"": 8, ""base"": { ""af1"": [15.6, 15.9, 16.5], ""analog"": 230 }, ""step"": { ""af1"": [-0.02, -0.02, 0.05], ""analog"": 1 } } } ] }";
 
         const string Si95 = @"{ ""devices"": [ { ""kind"": ""SI95"", ""serial"": ""95901"", ""interval"": 15, ""logging"": false,
@@ -73,6 +73,17 @@ namespace Velsavel.Tests.App
 
             var device = Phone.Si177Devices[0];
             AppRunner.WaitFor(() => device.Read("AF06")[0] == 2 && device.Read("AF08")[0] == 2);
+
+            // the analog input's records are read through its sensor's profile: raw 230..237 x 25 x 10^-2
+            AppRunner.Tap("button: Download");
+            AppRunner.WaitForText("Download complete");
+            using (var db = VelsavelApp.Current.OpenDbConnection())
+            {
+                var records = db.ListSensorRecords(db.Select<SensorProfile>(q => q.Uid == "14177901").Single()).Cast<AnalogData>();
+                Assert.Equal(8, records.Count());
+                Assert.Equal(237 * 0.25, records.Max(q => q.Value), 6);
+            }
+            AppRunner.Do("answer No");
         }
 
         [Fact]

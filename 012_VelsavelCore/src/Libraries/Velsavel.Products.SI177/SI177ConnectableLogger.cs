@@ -471,7 +471,7 @@ namespace Velsavel.Products.SI177
                     break;
 
                 case ble_af_analogconfig_t.ble_af_airtempconfig_t_SensorType.Analog:
-                    dataTypeName = typeof(Velsavel.Data.Types.TemperatureData).FullName;
+                    dataTypeName = typeof(Velsavel.Data.Types.AnalogData).FullName;
                     sensorName = String.Format("Analog {0}", this.Serial);
                     sensorUid = String.Format("14{0}", this.Serial);
                     break;
