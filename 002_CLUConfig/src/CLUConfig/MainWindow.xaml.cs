@@ -20,6 +20,7 @@ namespace Velsavel.Products.Cyvevo.CLUConfig
         public MainWindow()
         {
             InitializeComponent();
+            serialPortComboBox.ItemsSource = System.IO.Ports.SerialPort.GetPortNames();
 
             pConf = new ProductConnectionInfo(ProductConnectionMethod.Serial, "COM1,115200");
             connect = new SI160Connector();
