@@ -143,6 +143,30 @@ namespace Velsavel.Tests.Data
             Assert.Equal(12.5, model.Sensors[1].Data[0].value);
         }
 
+        [Fact]
+        public void WebChartModelOfAChartProfileShowsItsSensorsAndStaticLines()
+        {
+            using (var con = NewDatabase().OpenConnection())
+            {
+                var aquaflex = SaveProfile(con, "1770011", typeof(AquaflexData));
+                var voltage = SaveProfile(con, "1770019", typeof(VoltageData));
+                con.InsertSensorData(aquaflex, AquaflexRecords());
+                con.InsertSensorData(voltage, new List<ISensorData> { new VoltageData { DataDateTimeUtc = Start, Value = 3.6 }, new VoltageData { DataDateTimeUtc = Start.AddHours(1), Value = 3.5 } });
+                var chart = new ChartProfile { Name = "Paddock" };
+                chart.AddSensorTrace(new ChartProfileTrace { Uid = aquaflex.Uid, DataIndex = 0 });
+                chart.AddSensorTrace(new ChartProfileTrace { Uid = aquaflex.Uid, DataIndex = 1 });
+                chart.AddSensorTrace(new ChartProfileTrace { Uid = voltage.Uid, DataIndex = 0 });
+                chart.AddStaticTrace(new ChartProfileStaticTrace { Name = "Refill", YValue = 20, Colour = "FF8050" });
+
+                var model = con.MakeChartModel(chart);
+
+                Assert.Equal(new[] { "Paddock 1770011 % 3", "Paddock 1770011 °C 3", "Voltage(V) 2" }, model.Sensors.Select(q => q.Name + " " + q.Data.Count));
+                Assert.Equal(12.5, model.Sensors[1].Data[0].value);
+                Assert.Equal(3.5, model.Sensors[2].Data[1].value);
+                Assert.Equal("Refill 20 FF8050", string.Join(";", model.StaticLines.Select(q => q.Name + " " + q.Value + " " + q.Colour)));
+            }
+        }
+
         [Theory]
         [InlineData(AquaflexSoilType.Sandy, 15.2, 14.2, 13.52)]
         [InlineData(AquaflexSoilType.Clay, 15.2, 14.2, 17.21)]

@@ -3,12 +3,17 @@ using System.Collections.Generic;
 using System.Linq;
 using Velsavel.Data.Models;
 using Velsavel.Data.Types;
-using Velsavel.Data.Charting;
 
 namespace Velsavel.Data
 {
     public static class ChartDataExtensions
     {
+        public static string[] GetChartTraceColour(this ISensorData data) {
+            var t = data.GetType();
+            return t.GetChartTraceColour();
+            
+        }
+
         public static string ToSummaryString(this ISensorData data) {
             string ret = string.Empty;
             
@@ -26,13 +31,58 @@ namespace Velsavel.Data
             return ret;
         }
 
+        public static string[] GetChartTraceColour(this Type dataType)
+        {
+            return dataType.FullName.GetChartTraceColour();
+        }
+
+        public static string[] GetChartTraceColour(this string dataTypeName)
+        {
+            switch (dataTypeName)
+            {
+                case "Velsavel.Data.Types.AnalogData":
+                    return new string[] { "FF00FF" };
+                case "Velsavel.Data.Types.AquaflexData":
+                    return new string[] { ChartViewModel.HTMLColours.BLUE, ChartViewModel.HTMLColours.RED, ChartViewModel.HTMLColours.DARKBLUE, "8B0000" };
+                case "Velsavel.Data.Types.DepthData":
+                    return new string[] { ChartViewModel.HTMLColours.AQUA };
+                case "Velsavel.Data.Types.DigitalActiveTimeData":
+                    return new string[] { "C0C0C0" };
+                case "Velsavel.Data.Types.DigitalStateData":
+                    return new string[] { "C0C0C0" };
+                case "Velsavel.Data.Types.TemperatureData":
+                    return new string[] { ChartViewModel.HTMLColours.RED };
+                case "Velsavel.Data.Types.VoltageData": 
+                    return new string[] { "00FF00" };
+                case "Velsavel.Data.Types.VolumeData": 
+                    return new string[] { ChartViewModel.HTMLColours.AQUA };
+                default:
+                    return new string[] { ChartViewModel.HTMLColours.BLACK };
+            }
+        }
+        public static string[] GetChartTraceColour(this TypeDetails dataTypeInfo)
+        {
+            return dataTypeInfo.FullName.GetChartTraceColour();
+        }
+
         public static ChartViewModel MakeChartModel(this IVelsavelDbConnection Db, ChartProfile chartProfile)
         {
-            ChartViewModel chartModel = null;
+            ChartViewModel chartModel = new ChartViewModel { TimeNow = DateTime.Now, Name = chartProfile.Name };
 
-            chartProfile.GetSensorTraces();
+            // an Aquaflex sensor's moisture and temperature traces make its series at once
+            foreach (var trace in chartProfile.GetSensorTraces().GroupBy(q => new { q.Uid, q.IsLowerSensor }).Select(q => q.First()))
+            {
+                var profile = Db.Select<SensorProfile>(q => q.Uid == trace.Uid).FirstOrDefault();
+                if (profile != null)
+                {
+                    chartModel.AddSensorAndData(profile, Db.ListSensorRecords(profile), trace.Colour, null, trace.IsLowerSensor);
+                }
+            }
 
-            chartProfile.GetStaticTraces();
+            foreach (var trace in chartProfile.GetStaticTraces())
+            {
+                chartModel.AddStaticTrace(trace.Name, trace.YValue, trace.Colour);
+            }
 
             return chartModel;
         }

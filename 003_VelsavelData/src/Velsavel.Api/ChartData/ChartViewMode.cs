@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Velsavel.Data.Types;
-using Velsavel.Data.Charting;
 
 namespace Velsavel.Data.Models
 {
@@ -78,7 +77,7 @@ namespace Velsavel.Data.Models
             if (profile != null)
             {
                 typeDetails = profile.GetDataType().GetTypeDetails();
-                dataType = profile.Type;
+                dataType = profile.DataType;
 
             }
             else
