@@ -448,10 +448,19 @@ namespace Xamarin.Forms
                 return;
             if (binding.Converter != null)
                 value = binding.Converter.ConvertBack(value, leafProperty.PropertyType, binding.ConverterParameter, CultureInfo.CurrentUICulture);
+            object converted;
+            try
+            {
+                converted = ValueConverter.ConvertTo(value, leafProperty.PropertyType);
+            }
+            catch (Exception e) when (e is FormatException || e is OverflowException)
+            {
+                return; // as Xamarin.Forms: a value that does not convert leaves the source as it is
+            }
             applying = true;
             try
             {
-                leafProperty.SetValue(leaf, ValueConverter.ConvertTo(value, leafProperty.PropertyType));
+                leafProperty.SetValue(leaf, converted);
             }
             finally
             {

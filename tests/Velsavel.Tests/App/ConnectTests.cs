@@ -63,25 +63,32 @@ namespace Velsavel.Tests.App
         [Fact]
         public void Si177AdvancedSettingsAreWrittenToTheDevice()
         {
-            Connect(Si177, "AF-177901");
+            // the logger also has a rain gauge on its digital input, raw 3..10
+            Connect(Si177.Replace(@"""analog"": {", @"""digital"": { ""type"": 1, ""scaler"": 0, ""multiplier"": 1 }, ""analog"": {")
+                .Replace(@"""analog"": 230 }", @"""analog"": 230, ""digital"": 3 }").Replace(@"""analog"": 1 }", @"""analog"": 1, ""digital"": 1 }"), "AF-177901");
             AppRunner.Tap("button: Open");
             AppRunner.WaitForText("Aquaflex 1 calibration");
 
             AppRunner.Tap("picker: Sand to Silt Loam {", "pick", "Clay");
             AppRunner.Tap("picker: Temperature {", "pick", "Analog");
+            AppRunner.Tap("entry: 0.25", "text", "3");
+            AppRunner.Tap("picker: Raingauge .2mm {", "pick", "Volume");
+            AppRunner.Tap("entry: 1", "text", "0.5");
             AppRunner.Tap("button: Back");
 
             var device = Phone.Si177Devices[0];
             AppRunner.WaitFor(() => device.Read("AF06")[0] == 2 && device.Read("AF08")[0] == 2);
 
-            // the analog input's records are read through its sensor's profile: raw 230..237 x 25 x 10^-2
+            // the inputs' records are read through their sensors' profiles: analog raw 230..237 x 3, volume raw 3..10 x 0.5
             AppRunner.Tap("button: Download");
             AppRunner.WaitForText("Download complete");
             using (var db = VelsavelApp.Current.OpenDbConnection())
             {
                 var records = db.ListSensorRecords(db.Select<SensorProfile>(q => q.Uid == "14177901").Single()).Cast<AnalogData>();
                 Assert.Equal(8, records.Count());
-                Assert.Equal(237 * 0.25, records.Max(q => q.Value), 6);
+                Assert.Equal(237 * 3, records.Max(q => q.Value), 6);
+                var volume = db.ListSensorRecords(db.Select<SensorProfile>(q => q.Name == "Volume 177901").Single()).Cast<VolumeData>();
+                Assert.Equal(10 * 0.5, volume.Max(q => q.Value), 6);
             }
             AppRunner.Do("answer No");
         }

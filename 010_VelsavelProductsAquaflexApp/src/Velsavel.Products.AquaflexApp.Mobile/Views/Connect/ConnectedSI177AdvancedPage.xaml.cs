@@ -116,7 +116,7 @@ namespace Velsavel.Products.AquaflexApp.Mobile.Views.Connect
 				items: SI177LoggerOptions.DigitalSensorType.Keys,
 				itemTextBinding: new Binding (
 					path: "Logger.DigitalConfiguration.SensorType",
-					mode: BindingMode.OneWay,
+					mode: BindingMode.TwoWay,
 					converter: new DictionaryValueToKeyConverter<string, ble_af_digitalconfig_t.ble_af_raingaugeconfig_t_SensorType>(SI177LoggerOptions.DigitalSensorType)),
 				onclick: (s, e) => {
 					var picker = s as Picker;
