@@ -25,6 +25,16 @@ namespace Xamarin.Forms
         public Thickness Padding { get { return (Thickness)GetValue(PaddingProperty); } set { SetValue(PaddingProperty, value); } }
         public bool IsClippedToBounds { get { return (bool)GetValue(IsClippedToBoundsProperty); } set { SetValue(IsClippedToBoundsProperty, value); } }
 
+        // the single child of a ScrollView or ContentView, swapped
+        internal void ReplaceChild(View old, View value)
+        {
+            if (old != null)
+                RemoveLogicalChild(old);
+            if (value != null)
+                AddLogicalChild(value);
+            InvalidateLayout();
+        }
+
         public static void LayoutChildIntoBoundingRegion(VisualElement child, Rectangle region)
         {
             var view = child as View;
@@ -574,15 +584,6 @@ namespace Xamarin.Forms
             ContentSize = new Size(width, Math.Max(height, r.Height));
             LayoutChildIntoBoundingRegion(Content, new Rectangle(x, y, width, ContentSize.Height));
         }
-
-        internal void ReplaceChild(View old, View value)
-        {
-            if (old != null)
-                RemoveLogicalChild(old);
-            if (value != null)
-                AddLogicalChild(value);
-            InvalidateLayout();
-        }
     }
 
     [ContentProperty("Content")]
@@ -592,15 +593,6 @@ namespace Xamarin.Forms
             propertyChanged: (b, o, n) => ((ContentView)b).ReplaceChild((View)o, (View)n));
 
         public View Content { get { return (View)GetValue(ContentProperty); } set { SetValue(ContentProperty, value); } }
-
-        void ReplaceChild(View old, View value)
-        {
-            if (old != null)
-                RemoveLogicalChild(old);
-            if (value != null)
-                AddLogicalChild(value);
-            InvalidateLayout();
-        }
 
         protected override SizeRequest OnMeasure(double widthConstraint, double heightConstraint)
         {
