@@ -22,7 +22,7 @@ namespace Velsavel.Products
                     result = new SI95ProductConnector(connectionObject);
             }
             else
-                throw (new Exception("Device connector could be loaded from device response"));
+                result = null;
 
             return (result);
         }
