@@ -74,7 +74,7 @@ namespace Velsavel.Products
 
             if (stream.CanWrite)
             {
-                stream.WriteTimeout = timeout;
+                if (stream.CanTimeout) stream.WriteTimeout = timeout;
                 stream.Write(writeData, 0, writeData.Length);
             }
         }
@@ -96,12 +96,23 @@ namespace Velsavel.Products
 
             if (stream.CanRead)
             {
-                stream.ReadTimeout = timeout;
+                if (stream.CanTimeout) stream.ReadTimeout = timeout;
 
                 // keep reading until we find our char or there was a timeout
                 do
                 {
-                    nextByte = stream.ReadByte();
+                    try
+                    {
+                        nextByte = stream.ReadByte();
+                    }
+                    catch (TimeoutException)
+                    {
+                        nextByte = -1;
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        nextByte = -1;
+                    }
                     // if we received something then store it
                     if (nextByte > -1)
                         result += (char)nextByte;
