@@ -294,10 +294,12 @@ namespace Velsavel.Data
 
 
 
+        private static readonly Random sharedRandom = new Random();
+
         public static string RandPersonName()
         {
             string result = "";
-            Random rand = new Random(DateTime.Now.Second);
+            Random rand = sharedRandom;
             if (rand.Next(1, 3) == 1)
             {
                 result += maleNames[rand.Next(0, maleNames.Length)];
@@ -313,7 +315,7 @@ namespace Velsavel.Data
         public static string RandCompanyName()
         {
             string result = "";
-            Random rand = new Random(DateTime.Now.Second);
+            Random rand = sharedRandom;
             result += lastNames[rand.Next(0, lastNames.Length)] + " Co.";
             return result;
         }
@@ -321,7 +323,7 @@ namespace Velsavel.Data
         public static string RandStationName()
         {
             string result = "";
-            Random rand = new Random(DateTime.Now.Second);
+            Random rand = sharedRandom;
             result += lastNames[rand.Next(0, lastNames.Length)] + " " + stationNames[rand.Next(0, stationNames.Length)];
             return result;
         }
@@ -329,10 +331,10 @@ namespace Velsavel.Data
         public static string RandUid(int length = 6)
         {
             string result = "";
-            Random rand = new Random(DateTime.Now.Second);
+            Random rand = sharedRandom;
             while (result.Length < length)
             {
-                result += rand.Next().ToString("D1");
+                result += rand.Next(0, 10).ToString();
             };
             return result;
         }
