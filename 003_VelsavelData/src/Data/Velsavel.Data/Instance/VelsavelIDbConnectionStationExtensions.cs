@@ -85,6 +85,10 @@ namespace Velsavel.Data
             {
                 Db.Delete(typeof(SI160StationProfile), string.Format("Id = {0}", profile.Id));
             }
+            else if (profile is StationProfile)
+            {
+                Db.Delete(typeof(StationProfile), string.Format("Id = {0}", profile.Id));
+            }
         }
 
         public static List<IStationProfile> SelectStations(this IVelsavelDbConnection Db)
@@ -92,6 +96,14 @@ namespace Velsavel.Data
             var stations = new List<IStationProfile>();
 
             stations.AddRange(Db.Select<StationProfile>());
+            if (Db.TableExists(nameof(SI88StationProfile)))
+            {
+                stations.AddRange(Db.Select<SI88StationProfile>());
+            }
+            if (Db.TableExists(nameof(SI160StationProfile)))
+            {
+                stations.AddRange(Db.Select<SI160StationProfile>());
+            }
 
             return stations;
         }
@@ -118,6 +130,14 @@ namespace Velsavel.Data
             if (Db.TableExists(nameof(StationProfile)))
             {
                 stations.AddRange(Db.Select<StationProfile>(typeof(StationProfile), sqlFormat, filterParams));
+            }
+            if (Db.TableExists(nameof(SI88StationProfile)))
+            {
+                stations.AddRange(Db.Select<SI88StationProfile>(typeof(SI88StationProfile), sqlFormat, filterParams));
+            }
+            if (Db.TableExists(nameof(SI160StationProfile)))
+            {
+                stations.AddRange(Db.Select<SI160StationProfile>(typeof(SI160StationProfile), sqlFormat, filterParams));
             }
             return stations;
         }
@@ -191,13 +211,13 @@ namespace Velsavel.Data
         {
             IStationProfile profile = null;
             // Null/Empty checking
-            if (!String.IsNullOrWhiteSpace(ProductCode) && !String.IsNullOrWhiteSpace(Name) && !String.IsNullOrWhiteSpace(Site) && !String.IsNullOrWhiteSpace(Location) && !String.IsNullOrWhiteSpace(Uid))
+            if (!String.IsNullOrWhiteSpace(Name) && !String.IsNullOrWhiteSpace(Site) && !String.IsNullOrWhiteSpace(Location) && !String.IsNullOrWhiteSpace(Uid))
             {
-                ProductCode = ProductCode.ToLower().Replace(".", "");
+                ProductCode = String.IsNullOrWhiteSpace(ProductCode) ? ProductCode : ProductCode.ToLower().Replace(".", "");
 
                 Type T = null;
 
-                if (String.IsNullOrWhiteSpace(ProductCode)) { // Stream
+                if (String.IsNullOrWhiteSpace(ProductCode) || (!ProductCode.Contains("si160") && !ProductCode.Contains("si88"))) { // Stream
                     T = typeof(StationProfile);
                     profile = new StationProfile
                     {
