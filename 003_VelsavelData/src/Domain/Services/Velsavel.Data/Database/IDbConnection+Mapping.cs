@@ -176,8 +176,8 @@ namespace Velsavel.Data
         {
             var mapping = new CompanyMapping
             {
-                CompanyId = company.Id,
-                ItemId = itemId,
+                CompanyId = itemType == "CompanyProfile" ? itemId : company.Id,
+                ItemId = itemType == "CompanyProfile" ? company.Id : itemId,
                 TableName = itemType
             };
             var sql = "DELETE FROM CompanyMapping WHERE Id='{0}';";
