@@ -56,7 +56,7 @@ namespace Velsavel.Data
             object connection = null;
             if (profile.ConnectionId.HasValue)
             {
-                var type = VelsavelIDbConnectionWriteExtensions.TypeNameToType(profile.DataType);
+                var type = typeof(ConnectionProfile);
                 connection = Db.Select<object>(type, "Id = {0}", profile.ConnectionId).FirstOrDefault();
             }
 
@@ -85,10 +85,9 @@ namespace Velsavel.Data
             }
 
             var sql = "UPDATE SensorProfile SET";
-            sql += String.Format("P references = '{0}'", QuoteSqlText(profile.Preferences));
-            sql += String.Format(" PreferencesType = '{0}'", QuoteSqlText(profile.PreferencesType));
-            sql += String.Format(" PreferencesType = '{0}'", QuoteSqlText(profile.PreferencesType));
-			sql += String.Format(" LatestDataTimeStamp = '{0}'", profile.LatestDataTimeStamp);
+            sql += String.Format(" Preferences = '{0}'", QuoteSqlText(profile.Preferences));
+            sql += String.Format(", PreferencesType = '{0}'", QuoteSqlText(profile.PreferencesType));
+			sql += String.Format(", LatestDataTimeStamp = '{0}'", profile.LatestDataTimeStamp);
             if (dbVersion >= 1.51)
             {
 				sql += "";
@@ -97,7 +96,7 @@ namespace Velsavel.Data
             {
                 sql += "";
             }
-            sql += String.Format(" WHERE SensorId = {0}", profile.Id);
+            sql += String.Format(" WHERE Id = {0}", profile.Id);
             return Db.ExecuteSql(sql);
         }
 
@@ -151,7 +150,7 @@ namespace Velsavel.Data
 				var connectionRow = Db.Select<ConnectionProfile>(q => q.Id == profile.ConnectionId).FirstOrDefault();
 				if (connectionRow != null)
 				{
-					var countOfOtherConnectionSensors = Db.Select<ConnectionProfile>(q => q.Id != connectionRow.Id);
+					var countOfOtherConnectionSensors = Db.Select<SensorProfile>(q => q.ConnectionId == connectionRow.Id && q.Id != profile.Id);
 					if (countOfOtherConnectionSensors.Count == 0)
 					{
 						connectionRow.IsActive = false;
@@ -227,6 +226,9 @@ namespace Velsavel.Data
                     break;
                 case "Velsavel.Data.Types.DigitalStateData":
                     records = Db.Select<DigitalStateData>(type, "SensorId = {0} AND Timestamp = {1}", profile.Id, intTimestamp.ToString()).ToList<ISensorData>();
+                    break;
+                case "Velsavel.Data.Types.DigitalActiveTimeData":
+                    records = Db.Select<DigitalActiveTimeData>(type, "SensorId = {0} AND Timestamp = {1}", profile.Id, intTimestamp.ToString()).ToList<ISensorData>();
                     break;
                 case "Velsavel.Data.Types.TemperatureData":
                     records = Db.Select<TemperatureData>(type, "SensorId = {0} AND Timestamp = {1}", profile.Id, intTimestamp.ToString()).ToList<ISensorData>();
@@ -385,7 +387,7 @@ namespace Velsavel.Data
             var toTimestamp = SensorData.ConvertDateTime(To);
 
 			Velsavel.Data.Enumerations.AquaflexSoilType soilType = AquaflexSoilType.Undefined;
-            if (CyvevoDatabase.AverageAquaflexLmc
+            if (averageAquaflexLmC.Value
 				&& profile.DataType == "Velsavel.Data.Types.AquaflexData"
                 && fromTimestamp > 24 * 60 * 60)
             {
@@ -451,6 +453,7 @@ namespace Velsavel.Data
 				{
 					return ListSensorRecords(Db,profile,From,To,"DataDateStamp");
 				}
+				throw;
 			}
 
             return records.OrderBy(q => q.Timestamp).ToList();
