@@ -25,6 +25,8 @@ namespace Velsavel.Data
                     ret = string.Format("{0}{1} at {2}", (data as GenericSingleValueData).Value, (data as GenericSingleValueData).GetDataUnitsStrings()[0], data.DataTimestamp);
                     break;
                 default:
+                    if (data is GenericSingleValueData)
+                        goto case "Velsavel.Data.Types.GenericSingleValueData";
                     break;
             }
 
