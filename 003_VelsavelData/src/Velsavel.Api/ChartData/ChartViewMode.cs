@@ -151,9 +151,9 @@ namespace Velsavel.Data.Models
                         if (!isAquaflexLower)
                         {
                             //Traces
-                            var sensorMoisture = new ChartViewSensor { Name = string.Format("{0} {1}", profile.Name, "%"), Axis = iAxisMoisture + 1, Color = colours[0], Data = new List<ChartViewDataPoint>() };
+                            var sensorMoisture = new ChartViewSensor { Name = string.Format("{0} {1}", profile != null ? profile.Name : string.Empty, "%"), Axis = iAxisMoisture + 1, Color = colours[0], Data = new List<ChartViewDataPoint>() };
                             this.Sensors.Add(sensorMoisture);
-                            var sensorTemp = new ChartViewSensor { Name = string.Format("{0} {1}", profile.Name, "°C"), Axis = iAxisTemp + 1, Color = colours[1], Data = new List<ChartViewDataPoint>() };
+                            var sensorTemp = new ChartViewSensor { Name = string.Format("{0} {1}", profile != null ? profile.Name : string.Empty, "°C"), Axis = iAxisTemp + 1, Color = colours[1], Data = new List<ChartViewDataPoint>() };
                             this.Sensors.Add(sensorTemp);
                             foreach (AquaflexData record in data)
                             {
@@ -162,7 +162,7 @@ namespace Velsavel.Data.Models
                             }
                         }
                         else {
-                            var sensorMoistureLower = new ChartViewSensor { Name = string.Format("{0} Lower {1}", profile.Name, "%"), Axis = iAxisMoisture + 1, Color = colours[2], Data = new List<ChartViewDataPoint>() };
+                            var sensorMoistureLower = new ChartViewSensor { Name = string.Format("{0} Lower {1}", profile != null ? profile.Name : string.Empty, "%"), Axis = iAxisMoisture + 1, Color = colours[2], Data = new List<ChartViewDataPoint>() };
                             this.Sensors.Add(sensorMoistureLower);
                             foreach (AquaflexData record in data)
                             {
@@ -201,7 +201,10 @@ namespace Velsavel.Data.Models
                             
                         }
                         maxVal = maxVal + (maxVal * 0.1);
-                        axis.Max = maxVal;
+                        if (maxVal > axis.Max || this.Sensors.Count(q => q.Axis == sensor.Axis) == 1)
+                        {
+                            axis.Max = maxVal;
+                        }
                     }
                     break;
             }
