@@ -877,6 +877,7 @@ namespace Velsavel.Data.Database
                 {
                     passed = false;
                     Debug.WriteLine("DATABASE UPGRADE FAILED FOR SensorProfile");
+                    throw;
                 }
                 if (passed)
                 {
@@ -924,6 +925,7 @@ namespace Velsavel.Data.Database
                 {
                     passed = false;
                     Debug.WriteLine("DATABASE UPGRADE FAILED ADDING CoordinateData");
+                    throw;
                 }
 
                 if (passed)
@@ -996,6 +998,7 @@ namespace Velsavel.Data.Database
                 {
                     passed = false;
                     Debug.WriteLine("DATABASE UPGRADE FAILED ADDING GPSAccuracy to StationProfile");
+                    throw;
                 }
 
                 if (passed)
@@ -1044,6 +1047,7 @@ namespace Velsavel.Data.Database
                 {
                     passed = false;
                     Debug.WriteLine("DATABASE UPGRADE FAILED ADDING changes to SensorProfile");
+                    throw;
                 }
 
                 if (passed)
@@ -1129,6 +1133,7 @@ namespace Velsavel.Data.Database
                 {
                     passed = false;
                     Debug.WriteLine("DATABASE UPGRADE FAILED ADDING production and service tables");
+                    throw;
                 }
 
                 if (passed)
@@ -1185,6 +1190,7 @@ namespace Velsavel.Data.Database
                 {
                     passed = false;
                     Debug.WriteLine("DATABASE UPGRADE FAILED FOR PercentData");
+                    throw;
                 }
                 if (passed)
                 {
@@ -1239,6 +1245,7 @@ namespace Velsavel.Data.Database
                 {
                     passed = false;
                     Debug.WriteLine("DATABASE UPGRADE FAILED FOR Adding TimeZoneId");
+                    throw;
                 }
                 if (passed)
                 {
