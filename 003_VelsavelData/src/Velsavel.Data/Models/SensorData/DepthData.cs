@@ -38,7 +38,7 @@ namespace Velsavel.Data.Types
         {
             DateTime datetime = date ?? DateTime.Now.Date; //Use the date supplied, otherwise default to today
 
-			DateTime lower = datetime.ToUniversalTime();
+			DateTime lower = datetime.Date.ToUniversalTime();
 			DateTime upper = datetime.Date.AddHours (24).ToUniversalTime();
 
             return db
