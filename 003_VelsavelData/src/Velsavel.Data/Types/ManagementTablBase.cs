@@ -46,7 +46,7 @@ namespace Velsavel.Data.Types
             {
                 char direc = angle[directionCharIndex];
                 angle = angle.Remove(directionCharIndex, 1);
-                if (direc == 's' || direc == 'S' || direc == 'e' || direc == 'E')
+                if (direc == 's' || direc == 'S' || direc == 'w' || direc == 'W')
                 {
                     direction = -1;
                 }
