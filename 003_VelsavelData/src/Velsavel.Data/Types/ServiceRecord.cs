@@ -26,7 +26,7 @@ namespace Velsavel.Data.Types
         [StringLength(50)]
         public string UID { get; set; }
 
-        [StringLength(10), Index, SQLite.Indexed]
+        [StringLength(15), Index, SQLite.Indexed]
         public string Status { get; set; }
         public const string STATUS_INPROGRESS = "InProgress";
         public const string STATUS_WAITING_INVOICE = "Invoicing";
