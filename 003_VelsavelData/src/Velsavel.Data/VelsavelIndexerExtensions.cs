@@ -12,7 +12,7 @@ namespace Velsavel.Data
 
 		public static void CopyToIndexDocument(this VelsavelIndexedDocument src, VelsavelIndexedDocument doc)
 		{
-			doc.TableType = "CompanyProfile";
+			doc.TableType = src.TableType;
 			doc.Id = src.Id;
 			doc.CompanyId = src.CompanyId;
 			doc.Title = src.Title;
