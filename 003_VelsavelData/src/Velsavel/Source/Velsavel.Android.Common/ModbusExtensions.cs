@@ -63,15 +63,17 @@ namespace Velsavel.Protocols.Modbus
             // Give the device a small amount of time to respond
             await Task.Delay(_rxDelayMs, cancelToken).ContinueWith((dt) =>
             {
+                using (var readCts = CancellationTokenSource.CreateLinkedTokenSource(cancelToken))
                 while (rxCount < 4)
                 {
-                    var readTask = stream.ReadAsync(rxBuff, rxCount, rxBuff.Length - rxCount, cancelToken);
+                    var readTask = stream.ReadAsync(rxBuff, rxCount, rxBuff.Length - rxCount, readCts.Token);
                     if (readTask.Wait(_rxTimeoutMs))
                     {
                         rxCount += readTask.Result;
                     }
                     else
                     {
+                        readCts.Cancel();
                         break;
                     }
                 }
