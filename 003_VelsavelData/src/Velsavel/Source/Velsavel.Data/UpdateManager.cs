@@ -123,6 +123,7 @@ namespace Velsavel
             {
                 var url = MakeAppUrl(appName) + "?format=json";
                 VersionInfo updateDetails = null;
+                Exception requestError = null;
 
                 var uri = new Uri(url);
                 var request = WebRequest.Create(uri) as HttpWebRequest;
@@ -141,17 +142,23 @@ namespace Velsavel
                                 updateDetails = new VersionInfo(stream.ReadToEnd());
                             }
                         }
+                        catch (Exception ex)
+                        {
+                            requestError = ex;
+                        }
                         finally
                         {
-                            resetEvent.Set();
+                            try { resetEvent.Set(); } catch (ObjectDisposedException) { }
                         }
                     }, request);
 
                     if (!resetEvent.WaitOne(requestTimeout))
                     {
+                        request.Abort();
                         throw new Exception("Web request timed out");
                     }
                 }
+                if (requestError != null) { throw requestError; }
                 return updateDetails;
             });
         }
