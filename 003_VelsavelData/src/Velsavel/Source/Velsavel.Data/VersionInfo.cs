@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.IO;
 using System.Net;
@@ -27,8 +28,8 @@ namespace Velsavel
             var ai       = appInfoJson.JsonAsDictionary();
             if (ai.ContainsKey("Name")) Name = Convert.ToString(ai["Name"]);
             if (ai.ContainsKey("DownloadFile")) File = Convert.ToString(ai["DownloadFile"]);
-            if (ai.ContainsKey("DownloadSize")) Size = Convert.ToDouble(ai["DownloadSize"]);
-            if (ai.ContainsKey("VersionNumber")) Version = Convert.ToDouble(ai["VersionNumber"]);
+            if (ai.ContainsKey("DownloadSize")) Size = Convert.ToDouble(ai["DownloadSize"], CultureInfo.InvariantCulture);
+            if (ai.ContainsKey("VersionNumber")) Version = Convert.ToDouble(ai["VersionNumber"], CultureInfo.InvariantCulture);
         }
 
         public Task<bool> DownloadUpdateAsync(Stream destStream)
@@ -44,7 +45,7 @@ namespace Velsavel
 
         private bool DownloadUpdate(Stream destStream, Action<VersionInfo, int> progressCallback)
         {
-            var url = UpdateManager.MakeAppUrl(Name, $"{Version}")+@"/"+File;
+            var url = UpdateManager.MakeAppUrl(Name, Version.ToString(CultureInfo.InvariantCulture))+@"/"+File;
             var uri = new Uri(url);
             var request = WebRequest.Create(uri);
             request.Method = "GET";
