@@ -452,7 +452,11 @@ namespace Velsavel.Data.Sync
                                 rdata.AddSensorTrace(lTrace);
                             }
 
-                            sourceDb.Save(rdata);
+                            if (dVersion <= sVersion &&
+                                (settings.Mode == SyncSetting.SyncMode.TwoWay || settings.Mode == SyncSetting.SyncMode.TwoWayAllSensors))
+                            {
+                                sourceDb.Save(rdata);
+                            }
                         }
                     }
 
@@ -493,7 +497,8 @@ namespace Velsavel.Data.Sync
 
         public override bool Equals(object obj)
         {
-            return obj.GetHashCode() == GetHashCode();
+            var other = obj as SyncDevice;
+            return other != null && other.Uuid == Uuid && other.Name == Name;
         }
 
         /// <summary>
