@@ -148,6 +148,13 @@ namespace Velsavel.Products
                         SetLoggingInterval(value);
                     }).ContinueWith(t => LoggerState);
             }
+            else
+            {
+                _currentSetTimeTask = _currentSetTimeTask.ContinueWith(prev => Task.Run(() =>
+                    {
+                        SetLoggingInterval(value);
+                    })).Unwrap().ContinueWith(t => LoggerState);
+            }
             return _currentSetTimeTask;
         }
 
