@@ -41,6 +41,7 @@ namespace Velsavel.Data
             });
 
             VelsavelApiAuthResponse authResponse = result.Result;
+            result.Dispose();
             this._authResponse = authResponse;
 
             return authResponse;
@@ -113,7 +114,19 @@ namespace Velsavel.Data
                 throw new TimeoutException("Web response timed out");
             }
 
-            response = httpReq.EndGetResponse(result);
+            try
+            {
+                response = httpReq.EndGetResponse(result);
+            }
+            catch (WebException ex)
+            {
+                if (ex.Response == null)
+                {
+                    throw;
+                }
+
+                response = ex.Response;
+            }
 
             T mod = default(T);
 
@@ -188,6 +201,10 @@ namespace Velsavel.Data
 
             public void Dispose()
             {
+                if (this.Response != null)
+                {
+                    this.Response.Close();
+                }
             }
         }
     }
