@@ -91,7 +91,7 @@ namespace Velsavel.Data.Charting
         }
         public static DateTime OxyPlotOAToDateTimeConverter(double value)
         {
-            return oxyPlotTimeOriginLocal.AddDays(value - 1);
+            return oxyPlotTimeOriginUtc.AddDays(value);
         }
         public static int OxyPlotOAToTimestampConverter(double value)
         {
