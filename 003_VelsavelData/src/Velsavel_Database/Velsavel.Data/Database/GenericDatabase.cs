@@ -75,9 +75,17 @@ namespace Velsavel.Data.Database
             {
                 using (var con = _dbMan.OpenConnection())
                 {
+                    con.CreateTableIfNotExists<T>();
                     using (var transaction = con.BeginTransaction())
                     {
-                        con.InsertAll<T>(vals, references: false);
+                        foreach (var val in vals)
+                        {
+                            try
+                            {
+                                con.Insert<T>(val, references: false);
+                            }
+                            catch { }
+                        }
                         transaction.Commit();
                     }
                 }
