@@ -90,11 +90,21 @@ namespace Velsavel.Data
             {
                 Db.Delete(typeof(SI160StationProfile), String.Format("Id = {0}", profile.Id));
             }
+            else if (profile is StationProfile)
+            {
+                Db.Delete(typeof(StationProfile), String.Format("Id = {0}", profile.Id));
+            }
         }
 
         public static List<IStationProfile> SelectStations(this IVelsavelDbConnection Db)
         {
             List<IStationProfile> stations = new List<IStationProfile>(Db.Select<StationProfile>());
+
+            if (Db.TableExists(typeof(SI88StationProfile).Name))
+                stations.AddRange(Db.Select<SI88StationProfile>());
+
+            if (Db.TableExists(typeof(SI160StationProfile).Name))
+                stations.AddRange(Db.Select<SI160StationProfile>());
 
             return stations;
         }
@@ -226,10 +236,10 @@ namespace Velsavel.Data
         public static IStationProfile CreateStationFromNames(this IVelsavelDbConnection Db, string Site, string Location, string Name, string Uid, string ProductCode, int? CompanyId = null)
         {
             IStationProfile profile = null;
-            if (!String.IsNullOrWhiteSpace(ProductCode) && !String.IsNullOrWhiteSpace(Name) && !String.IsNullOrWhiteSpace(Site) && !String.IsNullOrWhiteSpace(Location) && !String.IsNullOrWhiteSpace(Uid))
+            if (!String.IsNullOrWhiteSpace(Name) && !String.IsNullOrWhiteSpace(Site) && !String.IsNullOrWhiteSpace(Location) && !String.IsNullOrWhiteSpace(Uid))
             {
-                ProductCode = ProductCode.ToLower().Replace(".", "");
-                if (String.IsNullOrWhiteSpace(ProductCode))
+                ProductCode = (ProductCode ?? String.Empty).ToLower().Replace(".", "");
+                if (String.IsNullOrWhiteSpace(ProductCode) || (!ProductCode.Contains("si160") && !ProductCode.Contains("si88")))
                 {
                     // logger can not determine the product code, inserting a generic station profile
                     profile = new StationProfile()
@@ -599,6 +609,9 @@ namespace Velsavel.Data
                     break;
                 case "Velsavel.Data.Types.DigitalStateData":
                     values = Db.Select<DigitalStateData>(type, "SensorId = {0} AND DataDateStamp = {1}", profile.Id, timestamp.ToString()).ToList<ISensorData>();
+                    break;
+                case "Velsavel.Data.Types.DigitalActiveTimeData":
+                    values = Db.Select<DigitalActiveTimeData>(type, "SensorId = {0} AND DataDateStamp = {1}", profile.Id, timestamp.ToString()).ToList<ISensorData>();
                     break;
                 case "Velsavel.Data.Types.TemperatureData":
                     values = Db.Select<TemperatureData>(type, "SensorId = {0} AND DataDateStamp = {1}", profile.Id, timestamp.ToString()).ToList<ISensorData>();
