@@ -318,23 +318,23 @@ namespace Velsavel.Data.Formatting
             switch (dataType)
             {
                 case "Velsavel.Data.Types.VoltageData":
-                    sb.Append(",{0}", (((VoltageData)data).Value * 1000d).ToString("0"));
+                    sb.Append(",{0}", (((VoltageData)data).Value * 1000d).ToString("0", exportCulture));
                     break;
                 case "Velsavel.Data.Types.TemperatureData":
-                    sb.Append(",{0}", ((TemperatureData)data).Value.ToString("F2"));
+                    sb.Append(",{0}", ((TemperatureData)data).Value.ToString("F2", exportCulture));
                     break;
                 case "Velsavel.Data.Types.VolumeData":
-                    sb.Append(",{0}", ((VolumeData)data).Value);
+                    sb.Append(",{0}", Convert.ToString(((VolumeData)data).Value, exportCulture));
                     break;
                 case "Velsavel.Data.Types.AquaflexData":
-                    sb.Append(",{0}", ((AquaflexData)data).Moisture.ToString("F2"));
-                    sb.Append(",{0}", ((AquaflexData)data).Temperature.ToString("F2"));
+                    sb.Append(",{0}", ((AquaflexData)data).Moisture.ToString("F2", exportCulture));
+                    sb.Append(",{0}", ((AquaflexData)data).Temperature.ToString("F2", exportCulture));
                     break;
                 case "Velsavel.Data.Types.CoordinateData":
-                    sb.Append(",{0}", ((CoordinateData)data).Latitude.ToString("F7"));
-                    sb.Append(",{0}", ((CoordinateData)data).Longitude.ToString("F7"));
-                    sb.Append(",{0}", ((CoordinateData)data).Elevation.ToString("F3"));
-                    sb.Append(",{0}", ((CoordinateData)data).Accuracy.ToString("F3"));
+                    sb.Append(",{0}", ((CoordinateData)data).Latitude.ToString("F7", exportCulture));
+                    sb.Append(",{0}", ((CoordinateData)data).Longitude.ToString("F7", exportCulture));
+                    sb.Append(",{0}", ((CoordinateData)data).Elevation.ToString("F3", exportCulture));
+                    sb.Append(",{0}", ((CoordinateData)data).Accuracy.ToString("F3", exportCulture));
                     break;
                 case "Velsavel.Data.Types.DepthData":
                     switch (subtype)
@@ -345,31 +345,31 @@ namespace Velsavel.Data.Formatting
                         case "raingauge2":
                         case "raingauge3":
                         case "raingauge4":
-                            sb.Append(",{0}", (((DepthData)data).Value * 1000d).ToString("F2"));
+                            sb.Append(",{0}", (((DepthData)data).Value * 1000d).ToString("F2", exportCulture));
                             break;
                         case "welldepth":
                         case "hydrologger":
-                            sb.Append(",{0}", (((DepthData)data).Value * 1000d).ToString("F2"));
+                            sb.Append(",{0}", (((DepthData)data).Value * 1000d).ToString("F2", exportCulture));
                             break;
                         case "pt12":
-                            sb.Append(",{0}", (((DepthData)data).Value * 1000d).ToString("F2"));
+                            sb.Append(",{0}", (((DepthData)data).Value * 1000d).ToString("F2", exportCulture));
                             break;
                         default:
-                            sb.Append(",{0}", ((DepthData)data).Value.ToString("F2"));
+                            sb.Append(",{0}", ((DepthData)data).Value.ToString("F2", exportCulture));
                             break;
                     }
                     break;
                 case "Velsavel.Data.Types.DigitalActiveTimeData":
-                    sb.Append(",{0}", ((DigitalActiveTimeData)data).Value);
+                    sb.Append(",{0}", Convert.ToString(((DigitalActiveTimeData)data).Value, exportCulture));
                     break;
                 case "Velsavel.Data.Types.DigitalStateData":
-                    sb.Append(",{0}", ((DigitalStateData)data).Value);
+                    sb.Append(",{0}", Convert.ToString(((DigitalStateData)data).Value, exportCulture));
                     break;
                 case "Velsavel.Data.Types.AnalogData":
-                    sb.Append(",{0}", ((AnalogData)data).Value.ToString("F2"));
+                    sb.Append(",{0}", ((AnalogData)data).Value.ToString("F2", exportCulture));
                     break;
                 case "Velsavel.Data.Types.PercentData":
-                    sb.Append(",{0}", ((PercentData)data).Value.ToString("F2"));
+                    sb.Append(",{0}", ((PercentData)data).Value.ToString("F2", exportCulture));
                     break;
                 default:
                     sb.Append(",");//Add blank 
