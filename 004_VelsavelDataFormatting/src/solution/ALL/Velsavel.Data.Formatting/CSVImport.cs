@@ -362,15 +362,17 @@ namespace Velsavel.Data.Formatting
 							}
 
 							ProcessedSensor psensor=sensors[i-columnStart];
+							try
+							{
 							switch (psensor.ColumnName)
 							{
-							    case "Volume": ((List< VolumeData>)psensor.DataList).Add(new VolumeData { Timestamp = time, Value = double.Parse(value) });
+							    case "Volume": ((List< VolumeData>)psensor.DataList).Add(new VolumeData { Timestamp = time, Value = double.Parse(value, importCulture) });
 								    break;
 
 							    case "Aquaflex":
-								    double moisture = double.Parse(value);
+								    double moisture = double.Parse(value, importCulture);
 								    value = dataLineValues[++i];
-								    double temperature = double.Parse(value);
+								    double temperature = double.Parse(value, importCulture);
 								    columnStart++;
 								    double level = 0.0;
 								    double corner = 0.0;
@@ -382,13 +384,13 @@ namespace Velsavel.Data.Formatting
 
 								    break;
 							    case "Coordinate":
-								    double latitude = double.Parse(value);
+								    double latitude = double.Parse(value, importCulture);
 								    value = dataLineValues[i+1];
-								    double longitude = double.Parse(value);
+								    double longitude = double.Parse(value, importCulture);
 								    value = dataLineValues[i+2];
-								    double elevation = double.Parse(value);
+								    double elevation = double.Parse(value, importCulture);
 								    value = dataLineValues[i+3];
-								    double accuracy = double.Parse(value);
+								    double accuracy = double.Parse(value, importCulture);
 								    i+=3;
 								    columnStart+=3;
 								
@@ -399,27 +401,33 @@ namespace Velsavel.Data.Formatting
                                                                                             Accuracy = Math.Round(accuracy, 3) });
 								    break;
 
-							    case "Voltage": ((List< VoltageData>)psensor.DataList).Add(new VoltageData { Timestamp = time, Value = double.Parse(value) / 1000 });
+							    case "Voltage": ((List< VoltageData>)psensor.DataList).Add(new VoltageData { Timestamp = time, Value = double.Parse(value, importCulture) / 1000 });
 								    break;
-							    case "State": ((List< DigitalStateData>)psensor.DataList).Add(new DigitalStateData { Timestamp = time, Value = double.Parse(value) });
+							    case "State": ((List< DigitalStateData>)psensor.DataList).Add(new DigitalStateData { Timestamp = time, Value = double.Parse(value, importCulture) });
 								    break;
-							    case "TimeActive": ((List< DigitalActiveTimeData>)psensor.DataList).Add(new DigitalActiveTimeData { Timestamp = time, Value = double.Parse(value) });
+							    case "TimeActive": ((List< DigitalActiveTimeData>)psensor.DataList).Add(new DigitalActiveTimeData { Timestamp = time, Value = double.Parse(value, importCulture) });
 								    break;
-							    case "Analog": ((List< AnalogData>)psensor.DataList).Add(new AnalogData { Timestamp = time, Value = double.Parse(value) });
+							    case "Analog": ((List< AnalogData>)psensor.DataList).Add(new AnalogData { Timestamp = time, Value = double.Parse(value, importCulture) });
 								    break;
 							    case "Depth": 
-									    ((List< DepthData>)psensor.DataList).Add(new DepthData {Timestamp = time, Value = double.Parse(value)}); 
+									    ((List< DepthData>)psensor.DataList).Add(new DepthData {Timestamp = time, Value = double.Parse(value, importCulture)}); 
 								    break;
 							    case "WellDepth":
-									    ((List< DepthData>)psensor.DataList).Add(new DepthData {Timestamp = time, Value = double.Parse(value)/1000}); 
+									    ((List< DepthData>)psensor.DataList).Add(new DepthData {Timestamp = time, Value = double.Parse(value, importCulture)/1000}); 
 								    break;
 							    case "RainGauge":
-									    ((List< DepthData>)psensor.DataList).Add(new DepthData {Timestamp = time, Value = double.Parse(value)/1000}); 
+									    ((List< DepthData>)psensor.DataList).Add(new DepthData {Timestamp = time, Value = double.Parse(value, importCulture)/1000}); 
 								    break;
-							    case "Temperature": ((List<TemperatureData> )psensor.DataList).Add(new TemperatureData { Timestamp = time, Value = double.Parse(value) });
+							    case "Temperature": ((List<TemperatureData> )psensor.DataList).Add(new TemperatureData { Timestamp = time, Value = double.Parse(value, importCulture) });
 									    break;
-							    case "Percent": ((List< PercentData>)psensor.DataList).Add(new PercentData { Timestamp = time, Value = double.Parse(value) });
+							    case "Percent": ((List< PercentData>)psensor.DataList).Add(new PercentData { Timestamp = time, Value = double.Parse(value, importCulture) });
 									    break;
+							}
+							}
+							catch (FormatException)
+							{
+								processingExceptions.Add(new Exception(string.Format("Malformed data string on line {0} row {1}", count, i)));
+								break;
 							}
 						}
                     }
