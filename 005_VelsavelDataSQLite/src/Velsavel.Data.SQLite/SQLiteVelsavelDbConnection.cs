@@ -47,7 +47,7 @@ namespace Velsavel.Data
             bool result = true;
 
             var idProp = FindIdProperty<T>();
-            this.Save(obj, idProp, references);
+            result = this.Save(obj, idProp, references);
 
             return result;
         }
@@ -65,7 +65,7 @@ namespace Velsavel.Data
 
             foreach (var obj in objs)
             {
-                this.Save(obj, idProp, references);
+                result &= this.Save(obj, idProp, references);
             }
 
             return result;
@@ -220,6 +220,7 @@ namespace Velsavel.Data
             }
             catch (Exception) 
             {
+                throw;
             }
 
             return 0;
