@@ -20,12 +20,24 @@ namespace Velsavel.Data
             {
                 dbTrans.BeginTransaction();
             }
+            else
+            {
+                this.savePoint = dbTrans.SaveTransactionPoint();
+            }
         }
         public IVelsavelDbConnection Connection { get { return velsavelDbConn; } }
 
         public void Commit()
         {
-            if (dbTrans.IsInTransaction)
+            if (wasInTransaction)
+            {
+                if (savePoint != null)
+                {
+                    dbTrans.Release(savePoint);
+                    savePoint = null;
+                }
+            }
+            else if (dbTrans.IsInTransaction)
             {
                 dbTrans.Commit();
             }
@@ -33,13 +45,32 @@ namespace Velsavel.Data
 
         public void Rollback()
         {
-            dbTrans.Rollback();
+            if (wasInTransaction)
+            {
+                if (savePoint != null)
+                {
+                    dbTrans.RollbackTo(savePoint);
+                    savePoint = null;
+                }
+            }
+            else
+            {
+                dbTrans.Rollback();
+            }
 
         }
 
         public void Dispose()
         {
-            if (dbTrans.IsInTransaction)
+            if (wasInTransaction)
+            {
+                if (savePoint != null)
+                {
+                    dbTrans.RollbackTo(savePoint);
+                    savePoint = null;
+                }
+            }
+            else if (dbTrans.IsInTransaction)
             {
                 dbTrans.Rollback();
             }
