@@ -24,7 +24,7 @@ namespace Velsavel.Products {
 
         public static bool isAlphaNumeric(string strToCheck)
         {
-            Regex objAlphaNumericPattern = new Regex("^[A-Za-z0-9]$");
+            Regex objAlphaNumericPattern = new Regex("^[A-Za-z0-9]+$");
             return objAlphaNumericPattern.IsMatch(strToCheck);
         }
 
@@ -69,7 +69,7 @@ namespace Velsavel.Products {
 
         public static int GetHexVal(char hex)
         {
-            return (int)(hex - (hex < ':' ? 48 : 55));
+            return (int)(hex - (hex < ':' ? 48 : (hex < 'a' ? 55 : 87)));
         }
 
         #region Properties
@@ -125,7 +125,7 @@ namespace Velsavel.Products {
             : this(productNumber, productName, productSerial, deviceName, deviceUid)
         {
             _connectingObject = conObject;
-            _connectingObjectType = conObject.GetType();
+            _connectingObjectType = conObject != null ? conObject.GetType() : null;
 
 
             if (conObject != null)
@@ -172,7 +172,7 @@ namespace Velsavel.Products {
 
             if (_stream != null)
             {
-                _stream.WriteTimeout = timeout;
+                if (_stream.CanTimeout) _stream.WriteTimeout = timeout;
                 Write(darray, 0, darray.Length);
             }
         }
@@ -378,9 +378,9 @@ namespace Velsavel.Products {
                 {
                     using (var cts = new CancellationTokenSource())
                     {
-                        var orgread = _stream.ReadTimeout;
+                        var orgread = _stream.CanTimeout ? _stream.ReadTimeout : 0;
 
-                        _stream.ReadTimeout = readtimeout;
+                        if (_stream.CanTimeout) _stream.ReadTimeout = readtimeout;
                         var token = cts.Token;
 
                         
@@ -410,7 +410,7 @@ namespace Velsavel.Products {
                         });
                         readTask.Wait(readtimeout);
 
-                        _stream.ReadTimeout = orgread;
+                        if (_stream.CanTimeout) _stream.ReadTimeout = orgread;
 
                         if (readTask.IsCompleted == false)
                         {
