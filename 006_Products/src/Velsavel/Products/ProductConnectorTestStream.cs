@@ -131,8 +131,10 @@ namespace Velsavel.Products {
             for (; bytesRead < count; bytesRead++)
             {
                 byte value;
-                if (!responseBuffer.TryTake(out value, ReadTimeout))
+                if (!responseBuffer.TryTake(out value, bytesRead == 0 ? ReadTimeout : 0))
                 {
+                    if (bytesRead > 0)
+                        break;
                     throw new TimeoutException();
                 }
 
