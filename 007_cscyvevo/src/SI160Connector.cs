@@ -65,7 +65,7 @@ namespace Velsavel.Products.Cyvevo.CLUCommon
                 dlg.FileName = _settings.SiteName; // Default file name
                 dlg.DefaultExt = ".csv"; // Default file extension
                 dlg.Filter = "CSV documents (.csv)|*.csv"; // Filter files by extension 
-                bool? result = dlg.ShowDialog();
+                bool? result = _showDialogSTA(dlg);
                 if (result == true)
                 {
                     if (OnConnectorEvent != null)
@@ -96,7 +96,7 @@ namespace Velsavel.Products.Cyvevo.CLUCommon
                 dlg.FileName = _settings.SiteName; // Default file name
                 dlg.DefaultExt = ".csv"; // Default file extension
                 dlg.Filter = "CSV documents (.csv)|*.csv"; // Filter files by extension 
-                bool? result = dlg.ShowDialog();
+                bool? result = _showDialogSTA(dlg);
                 if (result == true)
                 {
                     if (OnConnectorEvent != null)
@@ -117,6 +117,16 @@ namespace Velsavel.Products.Cyvevo.CLUCommon
 
             //successfull, task completion runs async
             return 1;
+        }
+
+        private static bool? _showDialogSTA(SaveFileDialog dlg)
+        {
+            bool? result = null;
+            var t = new System.Threading.Thread(() => { result = dlg.ShowDialog(); });
+            t.SetApartmentState(System.Threading.ApartmentState.STA);
+            t.Start();
+            t.Join();
+            return result;
         }
 
         /// <summary>
