@@ -31,15 +31,15 @@ namespace Velsavel.Products.AquaflexApp.Models
 				{
 					if (CollectionChanged != null)
 					{
-						if (e.AddedItems.Count > 0)
+						if (e.AddedItems.OfType<T>().Any())
 						{
-							int index = elementCollection.IndexOf(elementCollection.Where(q => e.AddedItems.Contains(q)).First());
-							CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, e.AddedItems, index));
+							int index = baseCollection.TakeWhile(q => !e.AddedItems.OfType<T>().Contains(q)).Count();
+							CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, e.AddedItems.OfType<T>().ToList(), index));
 						}
-						if (e.RemovedItems.Count > 0)
+						if (e.RemovedItems.OfType<T>().Any())
 						{
-							int index = orgList.IndexOf(orgList.Where(q => e.RemovedItems.Contains(q)).First());
-							CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, e.RemovedItems, index));
+							int index = orgList.OfType<T>().TakeWhile(q => !e.RemovedItems.OfType<T>().Contains(q)).Count();
+							CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, e.RemovedItems.OfType<T>().ToList(), index));
 
 						}
 					}
