@@ -61,6 +61,10 @@ namespace Velsavel.Products.AquaflexApp.Models
 			{
 				_profile = value;
 				Preferences = _profile != null ? _profile.GetPreferences<ChartPreferences>() : null;
+				if (Preferences.FromUtc.HasValue && Preferences.ToUtc.HasValue)
+				{
+					xAxis.Zoom(Preferences.FromUtc.Value.ToOADate(), Preferences.ToUtc.Value.ToOADate());
+				}
 			}
 		}
 
@@ -289,8 +293,8 @@ namespace Velsavel.Products.AquaflexApp.Models
                 newSensors.Add(trace.Profile);
 			}
 
-			// if we dont have preferences (new chart), set visible chart area to latest data point, otherwise it might be invisible
-			if (Preferences == null && maxDate > xAxis.ActualMaximum) 
+			// if we dont have a saved range (new chart), set visible chart area to latest data point, otherwise it might be invisible
+			if (!Preferences.ToUtc.HasValue && maxDate > xAxis.ActualMaximum) 
 			{
 				SetXAxisRange(to: maxDate.FromOADate(DateTimeKind.Utc));
 			}
@@ -551,7 +555,7 @@ namespace Velsavel.Products.AquaflexApp.Models
 				{
 					if (Preferences.ToUtc.HasValue)
 					{
-						xAxis.Zoom(Preferences.FromUtc.Value.ToOADate(), Preferences.ToUtc.Value.ToOADate());
+						axis.Zoom(Preferences.FromUtc.Value.ToOADate(), Preferences.ToUtc.Value.ToOADate());
 					}
 				}
 			}
@@ -1073,10 +1077,12 @@ namespace Velsavel.Products.AquaflexApp.Models
 				switch (axis.Key)
 				{
 					case "DepthRaingauge":
+						axis.Title = string.Format("{0} {1}", L10n.Localize("Label_AxisRaingauge"), UnitConverters.RainfallUnit);
 						axis.Maximum = (double)(UnitConverters.RainfallUnit == "mm" ? 25 : 1);
 						break;
 					
                     case "Temperature":
+                        axis.Title = string.Format("{0} {1}", L10n.Localize("Label_AxisTemperature"), UnitConverters.TemperatureUnit);
                         axis.Minimum = (double)(UnitConverters.TemperatureUnit == "°C" ? 0 : 32);
                         axis.Maximum = (double)(UnitConverters.TemperatureUnit == "°C" ? 35 : 110);
 						break;
@@ -1084,12 +1090,23 @@ namespace Velsavel.Products.AquaflexApp.Models
 						break;
 					}
 					case "Moisture": {
+						axis.Title = string.Format("{0} {1}", L10n.Localize("Label_AxisMoisture"), UnitConverters.MoistureUnit);
 						break;
 					}
 					case "Voltage": {
+						axis.Title = string.Format("{0} {1}", L10n.Localize("Label_AxisVoltage"), UnitConverters.VoltageUnit);
 						break;
 					}
 					case "Volume": {
+						axis.Title = string.Format("{0} {1}", L10n.Localize("Label_AxisVolume"), UnitConverters.VolumeUnit);
+						break;
+					}
+					case "Depth": {
+						axis.Title = string.Format("{0} {1}", L10n.Localize("Label_AxisDepth"), UnitConverters.DepthUnit);
+						break;
+					}
+					case "Flow": {
+						axis.Title = string.Format("{0} {1}", L10n.Localize("Label_AxisFlow"), UnitConverters.FlowUnit);
 						break;
 					}
 				}
@@ -1241,10 +1258,10 @@ namespace Velsavel.Products.AquaflexApp.Models
 
 			using(var con = VelsavelApp.Current.OpenDbConnection())
 			{
+				from = from.Date;
+				to = to.Date.AddDays(1);
 				foreach (var sensor in sensors)
 				{
-					from = from.Date;
-					to = to.Date.AddDays(1);
 
 					var actualFrom = from;
 					var actualTo = to;
