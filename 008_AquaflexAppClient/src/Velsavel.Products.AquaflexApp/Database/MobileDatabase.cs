@@ -15,7 +15,7 @@ namespace Velsavel.Products.AquaflexApp.Database
             : base(DatabaseManager)
         {
             if (doCheck)
-                this.CheckDatabaseAsync(allowUpgrade);
+                this.CheckDatabaseAsync(allowUpgrade).GetAwaiter().GetResult();
         }
 
         public Task CheckDatabaseAsync(bool allowUpgrade = true)
