@@ -49,7 +49,7 @@ namespace Velsavel.Products.AquaflexApp.Droid
         {
             isDisconnecting = false;
 
-            wificonfig = manager.ConfiguredNetworks.FirstOrDefault(q => q.Ssid == WifiScanResult.Ssid);
+            wificonfig = manager.ConfiguredNetworks.FirstOrDefault(q => q.Ssid == "\"" + WifiScanResult.Ssid + "\"");
 
             if (wificonfig == null)
             {
