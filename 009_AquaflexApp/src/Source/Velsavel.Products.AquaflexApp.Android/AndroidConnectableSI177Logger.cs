@@ -90,7 +90,7 @@ namespace Velsavel.Products.AquaflexApp.Droid
                 _connectWaitHandle.Reset();
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    _gatt.DiscoverServices();
+                    _gatt?.DiscoverServices();
                 });
 
                 if (!_connectWaitHandle.WaitOne(connectWaitTimeout))
