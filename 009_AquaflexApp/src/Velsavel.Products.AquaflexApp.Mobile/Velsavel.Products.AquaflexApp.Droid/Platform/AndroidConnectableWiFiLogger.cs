@@ -109,7 +109,8 @@ namespace Velsavel.Products.AquaflexApp.Droid
 
                         if (currentCon.NetworkId != wifiConfig.NetworkId)
                         {
-                            Task.Delay(1500).ContinueWith(dt => _wifimanager.EnableNetwork(currentCon.NetworkId, false));
+                            var previousNetworkId = currentCon.NetworkId;
+                            Task.Delay(1500).ContinueWith(dt => _wifimanager.EnableNetwork(previousNetworkId, false));
                         }
                     }
                 }
