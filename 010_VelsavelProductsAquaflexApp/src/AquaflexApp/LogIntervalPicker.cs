@@ -38,6 +38,8 @@ namespace Velsavel.Products.AquaflexApp
 
         if (this.SelectedIndexChanged != null)
           this.SelectedIndexChanged(s, e);
+
+        this.PrevSelectedIndex = this.SelectedIndex;
       };
     }
 
