@@ -403,7 +403,7 @@ namespace Velsavel.Products.AquaflexApp
 			var mySwitch = new Switch {
 				IsToggled = true, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.CenterAndExpand
 			};
-			mySwitch.SetBinding (Label.TextProperty, binding);
+			mySwitch.SetBinding (Switch.IsToggledProperty, binding);
 			return mySwitch;
 		}
 
