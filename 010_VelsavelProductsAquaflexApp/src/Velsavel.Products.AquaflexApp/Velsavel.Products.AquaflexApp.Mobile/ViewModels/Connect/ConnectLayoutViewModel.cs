@@ -175,7 +175,7 @@ namespace Velsavel.Products.AquaflexApp.Mobile.ViewModels.Connect {
 				    }
 				    foreach (var cDevice in scannedConnectableDevices)
 					{
-					    var deviceItem = ConnectableDeviceItems.FirstOrDefault(cd => cd.ConnectableDevice.Name == cDevice.Name);
+					    var deviceItem = ConnectableDeviceItems.FirstOrDefault(cd => cd.ConnectableDevice.Id == cDevice.Id);
 					    if (deviceItem != null)
                         {
 						    deviceItem.UpdateFromConnectableDeviceModel(cDevice);		
@@ -197,15 +197,17 @@ namespace Velsavel.Products.AquaflexApp.Mobile.ViewModels.Connect {
 
 		async Task ScanTimerLoop(int scanInterval)
 		{
-			if (!_connectableDeviceItemViewModels.Any(log => 
-					log.ConnectableDevice.State == ConnectableDeviceState.Connected || 
-					log.ConnectableDevice.State == ConnectableDeviceState.Downloading)) {
-				await StartScanForConnectableDevices();
+			try {
+				if (!_connectableDeviceItemViewModels.Any(log => 
+						log.ConnectableDevice.State == ConnectableDeviceState.Connected || 
+						log.ConnectableDevice.State == ConnectableDeviceState.Downloading)) {
+					await StartScanForConnectableDevices();
+				}
+			} finally {
+				Task.Delay(scanInterval).ContinueWith(t => {
+					return ScanTimerLoop(scanInterval);
+				}).ConfigureAwait(false);
 			}
-
-			Task.Delay(scanInterval).ContinueWith(t => {
-				return ScanTimerLoop(scanInterval);
-			}).ConfigureAwait(false);
 		}
 
 		#endregion Helper Routines
