@@ -6,7 +6,7 @@ namespace Velsavel.Products.AquaflexApp.Mobile.Views.Converters
 {
     public class ConnectableDeviceStateTextConverter : IValueConverter
     {
-        public static ConnectableItemStateButtonTextConverter Instance = new ConnectableItemStateButtonTextConverter();
+        public static ConnectableDeviceStateTextConverter Instance = new ConnectableDeviceStateTextConverter();
 
         #region IValueConverter implementations
 
