@@ -103,9 +103,9 @@ namespace Velsavel.Products.SI162
 					start += "t bat\r\n".Length;
 					int end = resp.IndexOf("\r\n", start);
 					if (end > start)
-						Double.TryParse(resp.Substring(start, (end - start)), out val);
+						Double.TryParse(resp.Substring(start, (end - start)), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val);
 					else
-						Double.TryParse(resp.Substring(start), out val);
+						Double.TryParse(resp.Substring(start), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val);
 				}
                 return val;
             }
@@ -584,7 +584,7 @@ namespace Velsavel.Products.SI162
             get 
             {
                 double v = 0.0;
-                Double.TryParse(GetConfig("trimcornerconstant"), out v);
+                Double.TryParse(GetConfig("trimcornerconstant"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v);
                 return v;
             }
             set
@@ -600,7 +600,7 @@ namespace Velsavel.Products.SI162
             get
             {
                 double v = 0.0;
-                Double.TryParse(GetConfig("trimcornerscale"), out v);
+                Double.TryParse(GetConfig("trimcornerscale"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v);
                 return v;
 
             }
@@ -617,7 +617,7 @@ namespace Velsavel.Products.SI162
             get
             {
                 double v = 0.0;
-                Double.TryParse(GetConfig("trimlevelconstant"), out v);
+                Double.TryParse(GetConfig("trimlevelconstant"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v);
                 return v;
 
             }
@@ -634,7 +634,7 @@ namespace Velsavel.Products.SI162
             get
             {
                 double v = 0.0;
-                Double.TryParse(GetConfig("trimlevelscale"), out v);
+                Double.TryParse(GetConfig("trimlevelscale"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v);
                 return v;
 
             }
@@ -651,7 +651,7 @@ namespace Velsavel.Products.SI162
             get
             {
                 double v = 0.0;
-                Double.TryParse(GetConfig("millivoltspercount"), out v);
+                Double.TryParse(GetConfig("millivoltspercount"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v);
                 return v;
 
             }
@@ -1010,12 +1010,12 @@ namespace Velsavel.Products.SI162
                 q++;
                 _resp = _resp.Substring(q, _resp.Length - q);
 
-                data.Temperature = Double.Parse(_resp.Substring(0, _resp.Length), System.Globalization.NumberStyles.AllowTrailingWhite | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo);
+                data.Temperature = Double.Parse(_resp.Substring(0, _resp.Length), System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowTrailingWhite | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo);
 
                 data.Level = l;
                 data.Corner = c;
 
-                data.CalculateMoisture(AquaflexSoilType.Clay);
+                data.CalculateMoisture(soilType);
 
                 retVal = true;
             }
@@ -1166,10 +1166,10 @@ namespace Velsavel.Products.SI162
                                     if(DateTime.TryParseExact(vals[0], "dd/MM/yyyy hh:mm tt", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out date))
                                     {
 										double lv,cn,tm,mst;
-										Double.TryParse(vals[1], out cn);
-										Double.TryParse(vals[2], out lv);
-										Double.TryParse(vals[3], out mst);
-										Double.TryParse(vals[4], out tm);
+										Double.TryParse(vals[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out cn);
+										Double.TryParse(vals[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out lv);
+										Double.TryParse(vals[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mst);
+										Double.TryParse(vals[4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out tm);
                                         if (useSoilType != AquaflexSoilType.Undefined)
                                         {
                                             var sum = retVal.Count;
@@ -1217,6 +1217,9 @@ namespace Velsavel.Products.SI162
                         DownloadSensorDataCancel();
                     }
                 }
+
+                if (InProgressXfer.Count == 0)
+                    cnt = 0;
 
                 var t2 = sw.ElapsedMilliseconds;
                 sw.Restart();
