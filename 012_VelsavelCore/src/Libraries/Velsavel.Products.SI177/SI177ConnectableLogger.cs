@@ -178,7 +178,7 @@ namespace Velsavel.Products.SI177
 
             int progress = 0;
             int lastProgress = -1;
-            int estimatedTotal = (int)((long)(logEndTimeStamp - logCurrentTimeStamp) / LoggingInterval);
+            int estimatedTotal = Math.Max(1, (int)((long)(logEndTimeStamp - logCurrentTimeStamp) / LoggingInterval));
             int fails = 0;
             int pageIndex = 0;
             bool tooManyFails = false;
