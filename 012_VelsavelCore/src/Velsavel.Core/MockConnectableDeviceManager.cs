@@ -76,7 +76,7 @@ namespace Velsavel.Products.SI177
 				var an1 = values[2] as AnalogData;
 				var di1 = values[3] as VolumeData;
 				_logs.Add(new ble_af_Log() {
-					timestamp = DateTime.UtcNow.ToUtcTimestamp(),
+					timestamp = logStart.ToUtcTimestamp(),
 					af1corner = (Int16)(af1.Corner*100),
 					af1level = (Int16)(af1.Level*100),
 					af1temperature = (Int16)(af1.Temperature*10),
@@ -163,7 +163,7 @@ namespace Velsavel.Products.SI177
 				if (uuid == "0000AF02-5151-efde-1523-785feabcd123")
 				{
 					// Test reading a Log from Device
-					var log = _logs.Count == 0 ? new ble_af_Log ()  : _logs.Where( q => q.timestamp >= lastReadTimeStamp).Take(2).Last();
+					var log = _logs.Count == 0 ? new ble_af_Log ()  : _logs.Where( q => q.timestamp >= lastReadTimeStamp).Take(2).DefaultIfEmpty(_logs.Last()).Last();
 					lastReadTimeStamp = log.timestamp;
 					return log.ToBytes();
 				}
