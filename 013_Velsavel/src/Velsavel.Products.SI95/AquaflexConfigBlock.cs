@@ -112,7 +112,7 @@ namespace Velsavel.Products.SI95
 		/// Gets the data EEPROM record pointer.
 		/// </summary>
 		/// <value>The data EEPROM record pointer.</value>
-		public int DataEepromRecordPointer { get { return  ((RecordsPerBlocks*(DataEepromBlockPointer-1))+(DataEepromBytePointer/BytesPerBlocks)); } }
+		public int DataEepromRecordPointer { get { return  ((RecordsPerBlocks*(DataEepromBlockPointer-1))+(DataEepromBytePointer/(BytesPerBlocks/RecordsPerBlocks))); } }
 
 		/// <summary>
 		/// Gets the data discontinuity flag.
