@@ -118,7 +118,7 @@ namespace Velsavel.Products.SI95
 				int corner = ((block [i] << 8) | block [i + 1]);
 				int level=((block [i +2] << 8) | block [i +3]);
 				int temp = ((0x8f & block [i+4]) << 8) | (block [i+5]);
-				int fault = (block [i + 4] & 0x80) > 0 ? ~(block [i + 4] & 0x9f) : (0x70 & block [i+4]);
+				int fault = (block [i + 4] & 0x80) > 0 ? (0x70 & ~block [i + 4]) : (0x70 & block [i+4]);
 
 				l.Add (new AquaflexRecord(){Corner=(short)corner,Level=(short)level,Temperature=(short)temp});
 
