@@ -65,7 +65,7 @@ namespace Velsavel.Products.SI95
                 double ver = 0.0;
                 if (!String.IsNullOrWhiteSpace(_version))
                 {
-                    double.TryParse(_version, out ver);
+                    double.TryParse(_version, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out ver);
                 }
                 return ver;
             }
@@ -548,6 +548,11 @@ namespace Velsavel.Products.SI95
                 }
             }
 
+            if (downloadfaults.Count > 0)
+            {
+                _datafault = downloadfaults.First();
+            }
+
             if(OnDownloadProgressChanged != null)
             {
                 OnDownloadProgressChanged(this, new DownloadProgressEventArgs() { PercentComplete = 100 });
@@ -909,6 +914,10 @@ namespace Velsavel.Products.SI95
                         }
                         bytesread++;
                     }
+                    else
+                    {
+                        throw new SI95BlockException("Block download incomplete", block.ToArray());
+                    }
                 }
 
                 UInt16 foundsum = (UInt16)(cksmbytes[0] << 8 | cksmbytes[1]);
@@ -1015,7 +1024,7 @@ namespace Velsavel.Products.SI95
                 len++;
                 response = response.Substring(len, (response.Length - len));
 
-                double t = double.Parse((response.Substring(0, response.Length)), NumberStyles.AllowTrailingWhite | NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo);
+                double t = double.Parse((response.Substring(0, response.Length)), NumberStyles.AllowLeadingSign | NumberStyles.AllowTrailingWhite | NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo);
 
                 data.Temperature = t;
                 data.Level = l;
