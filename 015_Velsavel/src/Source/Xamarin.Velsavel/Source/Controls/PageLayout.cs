@@ -167,7 +167,7 @@ namespace Xamarin.Velsavel.Controls
 		}
 
 		protected override SizeRequest OnMeasure (double widthConstraint, double heightConstraint) {
-			return base.Measure (widthConstraint, heightConstraint, MeasureFlags.None);
+			return base.OnMeasure (widthConstraint, heightConstraint);
 		}
 
 		protected override void LayoutChildren (double x, double y, double width, double height)
