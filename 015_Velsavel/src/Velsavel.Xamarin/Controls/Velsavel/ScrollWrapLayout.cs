@@ -200,6 +200,7 @@ namespace Xamarin.Velsavel.Controls
 					}
 					else {
 							// Just place directly
+							if (curCol > 0) x += columnSpacing;
 							childSizes [v] = new WrapLayoutChild () {
 								ChildView = v,
 								SizeRequest = new SizeRequest (new Size (childWidth, childHeight)),
