@@ -144,7 +144,7 @@ namespace Xamarin.Velsavel.Controls
         {
             double wid = Count * iconSize.Width;
             wid = Width > wid ? Width - wid : 0d;
-            wid /= (double)(Count - 1);
+            wid /= Count > 1 ? (double)(Count - 1) : 2d;
             
             pageMenuItemsLayout.Padding = new Thickness(wid,10.0,wid,5.0);   // (1) adjust the icon padding
             AbsoluteLayout.SetLayoutBounds (pageMenuItemsLayout, new Rectangle(0, this.pageSubMenuItemsLayout.HeightRequest, Width, this.pageMenuItemsLayout.HeightRequest));
