@@ -195,6 +195,16 @@ namespace Xamarin.Velsavel.Controls
             {
                 this.Children.Remove(page as View);
                 this.Children.Remove(page.PageMenu);
+
+                if (page == currentPageLayout)
+                {
+                    currentPageLayout = null;
+                    var next = Children.OfType<IPageLayout>().FirstOrDefault();
+                    if (next != null)
+                        ShowPage(next);
+                    else
+                        InvalidateLayout();
+                }
             }
             else
                   throw new Exception("Page must be based on a View");
@@ -203,7 +213,8 @@ namespace Xamarin.Velsavel.Controls
         public void ShowPage(string title)
         {
             var page = Pages.FirstOrDefault(q => q.Title == title);
-            ShowPage(page);
+            if (page != null)
+                ShowPage(page);
         }
 
         public void ShowPage(IPageLayout page)
