@@ -39,13 +39,14 @@ namespace Xamarin.Velsavel.Controls
             get { return itemsSource; }
             set
             {
+                var selected = SelectedItem;
                 itemsSource = value;
                 Items.Clear();
                 foreach (var item in value ?? new object[0])
                 {
                     Items.Add(item.ToString());
                 }
-                SelectItem(SelectedItem);
+                SelectItem(selected);
             }
         }
 
