@@ -96,6 +96,9 @@ namespace Xamarin.Velsavel.Controls
 
 			}
 
+			if (widthConstraint != _widthConstraint || heightConstraint != _heightConstraint)
+				sizeCache.Clear ();
+
 			if (!sizeCache.ContainsKey (this._childView))
 				sizeCache [this._childView] = this._childView.Measure (widthConstraint, heightConstraint);
 
