@@ -126,6 +126,9 @@ namespace Xamarin.Velsavel.Controls
 
 			var descLabelHeightA = 0.0;
 
+			if (!sizeCache.ContainsKey (this._descLabel))
+				OnMeasure (width, height);
+
 			var toLayout = from q in sizeCache
 				where q.Key != this._descLabel
 				select q;
