@@ -51,6 +51,12 @@ namespace Xamarin.Velsavel.Controls
 
 			Children.Add (iconImage);
 
+			if (size != Size.Zero)
+			{
+				SetSize(size);
+			}
+			SetIsActive(isActive);
+
 			if (clicked != null)
 			{
 				ItemTapped += clicked;
