@@ -174,7 +174,7 @@ namespace Xamarin.Velsavel.Controls
 
 				rowsHeight [lines-1] = Math.Max (rowsHeight [lines-1], childRequest.Request.Height + Spacing); 
 				rowsMinHeight [lines-1] = Math.Max (rowsMinHeight [lines-1], childRequest.Minimum.Height + Spacing); 
-				var newWidth = widthConstraintCache + childRequest.Request.Width;
+				var newWidth = widthConstraintCache + (widthConstraintCache > 0 ? Spacing : 0) + childRequest.Request.Width;
 				if (newWidth > widthConstraint)
 				{
 
@@ -221,14 +221,14 @@ namespace Xamarin.Velsavel.Controls
 					var childWidth = childRequest.Request.Width;
 					var childHeight = childRequest.Request.Height;
 
-					maxRowWidth = Math.Max(maxRowWidth, childWidth);
-
 					if(currentRowHeight + childHeight > height)
 					{
 						currentRowHeight = y;
 						currentRowX += maxRowWidth + Spacing;
 						maxRowWidth = 0;
 					}
+
+					maxRowWidth = Math.Max(maxRowWidth, childWidth);
 
 					var r = new Rectangle(currentRowX, currentRowHeight, childWidth, childHeight);
 
@@ -256,14 +256,14 @@ namespace Xamarin.Velsavel.Controls
 						childWidth = width - (Spacing * 2);
 					}
 
-					maxRowHeight = Math.Max(maxRowHeight, childHeight);
-
 					if(currentRowX + childWidth > width)
 					{
 						currentRowX = x;
 						currentRowHeight += maxRowHeight + Spacing;
 						maxRowHeight = 0;
 					}
+
+					maxRowHeight = Math.Max(maxRowHeight, childHeight);
 					childLayouts.Add (new WrapLayoutChild {
 						XOffset = currentRowX, YOffset = currentRowHeight,
 						ChildView = child, SizeRequest = childRequest				
@@ -271,7 +271,7 @@ namespace Xamarin.Velsavel.Controls
 
 					currentRowX += childWidth + Spacing;
 
-					if (currentRowX + childWidth >= width) {
+					if (currentRowX >= width) {
 						currentRowX = x;
 						currentRowHeight += maxRowHeight + Spacing;
 						maxRowHeight = 0;
