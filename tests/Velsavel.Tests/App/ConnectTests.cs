@@ -93,10 +93,12 @@ namespace Velsavel.Tests.App
             AppRunner.Do("answer No");
         }
 
-        [Fact]
-        public void WifiDownloadStoresTheRecords()
+        [Theory]
+        [InlineData("17.0")]
+        [InlineData("-2.0")] // frost: the logger's current reading has a minus sign
+        public void WifiDownloadStoresTheRecords(string temperature)
         {
-            Connect(Si95, "WiFi 95901");
+            Connect(Si95.Replace("17.0", temperature), "WiFi 95901");
 
             AppRunner.Tap("button: Download");
             AppRunner.WaitForText("Download complete");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -71,15 +72,30 @@ namespace Velsavel.Tests.Data
             }
         }
 
-        [Fact]
-        public void CsvExportIsReadBackByCsvImport()
+        // a phone whose numbers are written with a decimal comma
+        internal static CultureInfo DecimalComma()
         {
+            var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.NumberFormat.NumberDecimalSeparator = ",";
+            culture.NumberFormat.NumberGroupSeparator = ".";
+            return culture;
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void CsvExportIsReadBackByCsvImport(bool decimalComma)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            if (decimalComma)
+                CultureInfo.CurrentCulture = DecimalComma();
             var profile = new SensorProfile { Uid = "AF100101", Name = "Paddock", DataType = typeof(AquaflexData).FullName };
             var records = AquaflexRecords();
             var stream = new MemoryStream();
             new CSVExport(profile, records, "Farm").WriteContents(stream);
 
             var imported = new CSVImport().GetSensorsData(stream);
+            CultureInfo.CurrentCulture = culture;
 
             var sensor = imported.Keys.Single();
             Assert.Equal("AF100101", sensor.Uid);

@@ -128,9 +128,14 @@ namespace Velsavel.Tests.Products
             Assert.Throws<SI95ProductConnector.SI95BlockException>(() => connector.GetDataBlock(1));
         }
 
-        [Fact]
-        public void SI162DownloadParsesTheDlRecords()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SI162DownloadParsesTheDlRecords(bool decimalComma)
         {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            if (decimalComma)
+                System.Globalization.CultureInfo.CurrentCulture = Velsavel.Tests.Data.SensorDataTests.DecimalComma();
             var connector = new SI162ProductConnector(Logger(cmd =>
             {
                 switch (cmd)
@@ -149,6 +154,7 @@ namespace Velsavel.Tests.Products
             }));
 
             var data = connector.DownloadSensorData();
+            System.Globalization.CultureInfo.CurrentCulture = culture;
 
             Assert.Equal("654321", connector.UID);
             AssertRecords(data);
