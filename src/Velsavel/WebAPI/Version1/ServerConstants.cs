@@ -1,7 +1,9 @@
 namespace Velsavel.WebAPI.Version1
 {
-    public class Constants : ServerConstants
+    /// <summary>
+    /// Constants shared by the web API's versions
+    /// </summary>
+    public class ServerConstants
     {
-        public const string UserTypeServicePerson = "ServicePerson";
     }
 }

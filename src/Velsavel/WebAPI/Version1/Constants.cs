@@ -1,0 +1,7 @@
+namespace Velsavel.WebAPI.Version1
+{
+    public class Constants : ServerConstants
+    {
+        public const string UserTypeServicePerson = "ServicePerson";
+    }
+}
