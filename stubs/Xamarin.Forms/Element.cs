@@ -349,7 +349,8 @@ namespace Xamarin.Forms
             InvalidateMeasureInternal();
         }
 
-        // Xamarin.Forms' VisualElement.Layout(Rectangle); internal here (see gaps, trap 1).
+        // Xamarin.Forms' VisualElement.Layout(Rectangle), named otherwise here: in the project's Layout subclasses the
+        // static Layout.LayoutChildIntoBoundingRegion(...) would bind to a member named Layout.
         internal void Arrange(Rectangle bounds)
         {
             bool sizeChanged = bounds.Width != Width || bounds.Height != Height;
