@@ -550,16 +550,16 @@ namespace Velsavel.Products.AquaflexApp.Droid
             if (pCon is SI95ProductConnector)
             {
                 (pCon as SI95ProductConnector).OnDownloadProgressChanged += connector_OnDownloadProgressChanged;
-                var pConObj = (pCon as SI95ProductConnector);
-                rt = (pCon as SI95ProductConnector).DownloadData(from);
+                var pConObj = pCon as SI95ProductConnector;
+                rt = pConObj.DownloadData(from);
                 pConObj.OnDownloadProgressChanged -= connector_OnDownloadProgressChanged;
             }
 
             else if (pCon is SI162ProductConnector)
             {
                 (pCon as SI162ProductConnector).OnDownloadProgressChanged += connector_OnDownloadProgressChanged;
-                var pConObj = (pCon as SI162ProductConnector);
-                rt = (pCon as SI162ProductConnector).DownloadData(from);
+                var pConObj = pCon as SI162ProductConnector;
+                rt = pConObj.DownloadData(from);
                 pConObj.OnDownloadProgressChanged -= connector_OnDownloadProgressChanged;
             }
 

@@ -302,11 +302,11 @@ namespace Velsavel.Products.AquaflexApp.Droid
             }
             else if (pCon is SI162ProductConnector)
             {
-                var sensor = (pCon as SI162ProductConnector);
+                var sensor = pCon as SI162ProductConnector;
 
                 sensor.LoggingInterval = interval;
 
-                model.LoggingInterval = (pCon as SI162ProductConnector).LoggingInterval * 60;
+                model.LoggingInterval = sensor.LoggingInterval * 60;
             }
 
             return true;
@@ -320,7 +320,7 @@ namespace Velsavel.Products.AquaflexApp.Droid
 
             if (pCon is SI95ProductConnector)
             {
-                var sensor = (pCon as SI95ProductConnector);
+                var sensor = pCon as SI95ProductConnector;
 
                 int interval = model.LoggingInterval / 60;
 
@@ -340,14 +340,14 @@ namespace Velsavel.Products.AquaflexApp.Droid
                     sensor.Date = time;
                     sensor.ResetLogging();
 
-                    model.TimeInLogger = (pCon as SI95ProductConnector).GetTime();
+                    model.TimeInLogger = sensor.GetTime();
                     model.LoggingInterval = sensor.LoggingInterval * 60;
                 }
 
             }
             else if (pCon is SI162ProductConnector)
             {
-                var sensor = (pCon as SI162ProductConnector);
+                var sensor = pCon as SI162ProductConnector;
 
                 int interval = model.LoggingInterval / 60;
 
@@ -358,7 +358,7 @@ namespace Velsavel.Products.AquaflexApp.Droid
                 sensor.SetTime(DateTime.Now);
                 sensor.ResetLogging();
 
-                model.TimeInLogger = (pCon as SI162ProductConnector).GetTime();
+                model.TimeInLogger = sensor.GetTime();
                 model.LoggingInterval = sensor.LoggingInterval * 60;
             }
 

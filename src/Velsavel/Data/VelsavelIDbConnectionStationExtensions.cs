@@ -59,7 +59,7 @@ namespace Velsavel.Data
 
         public static void DeleteStation(this IVelsavelDbConnection Db, IStationProfile profile)
         {
-            var connId = (profile as IStationProfile).ConnectionId;
+            var connId = profile.ConnectionId;
             if (connId != null)
             {
                 var connection = Db.Select<ConnectionProfile>(q => q.Id == profile.ConnectionId).FirstOrDefault();

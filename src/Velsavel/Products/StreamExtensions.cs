@@ -34,7 +34,7 @@ namespace Velsavel.Products
                 // send a carriage return to request a response from the device
                 stream.Write("\r", 1000);
 
-                result = stream.ReadTo((char)'>', 500, out response) > 0;
+                result = stream.ReadTo('>', 500, out response) > 0;
             } while (attempts > 0 && !result);
 
 
