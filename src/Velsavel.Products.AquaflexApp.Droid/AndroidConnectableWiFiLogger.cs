@@ -339,7 +339,7 @@ namespace Velsavel.Products.AquaflexApp.Droid
 
         #region Product - Lazy Methods 
 
-        protected bool TryConnectToProduct(out IDisposable pConSocket, out IProductConnector pCon, int port = 2000, int retries = 10, int retryTimeout = 500)
+        protected bool TryConnectToProduct(out IDisposable pConSocket, out IProductConnector pCon, int port = 2000, int retries = 10, int retryTimeout = connectSocketLoopWait)
         {
             bool rt = false;
             pConSocket = null;
