@@ -1,6 +1,6 @@
 // Stand-in for the SI177 Aquaflex Bluetooth LE logger: its GATT characteristics AF01..AF09
-// (0000AFxx-5151-efde-1523-785feabcd123) as SI177ConnectableLogger (012) reads and writes them,
-// little-endian, in the layouts of 012 ble_af_systemdetails_t, ble_af_systemconfig_t, Ble_af_Log,
+// (0000AFxx-5151-efde-1523-785feabcd123) as SI177ConnectableLogger reads and writes them,
+// little-endian, in the layouts of ble_af_systemdetails_t, ble_af_systemconfig_t, Ble_af_Log,
 // ble_af_aquaflexconfig_t, ble_af_analogconfig_t and ble_af_digitalconfig_t.
 using System;
 using System.Collections.Generic;

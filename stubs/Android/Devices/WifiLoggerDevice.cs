@@ -1,7 +1,7 @@
 // Stand-in for the Aquaflex WiFi logger: its access point "Aquaflex-<serial>" and the TCP console
-// on port 2000 (here 127.0.0.1), speaking the SI95 console as 013 SI95ProductConnector,
+// on port 2000 (here 127.0.0.1), speaking the SI95 console as SI95ProductConnector,
 // AquaflexConfigBlock and AquaflexDataBlock read it, or, for kind SI162, the SI162 "comv2" console
-// as 011 SI162ProductConnector reads it; 001 ProductLoader tells them apart by the banner.
+// as SI162ProductConnector reads it; ProductLoader tells them apart by the banner.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -466,7 +466,7 @@ namespace Velsavel.Stubs.Devices
             return Reply(lines.ToArray());
         }
 
-        // the sensor's moisture from level and corner (the formula of 003 AquaflexData.CalculateMoisture)
+        // the sensor's moisture from level and corner (the formula of AquaflexData.CalculateMoisture)
         static double Moisture(double level, double corner, bool clay)
         {
             double lmc = level - corner;
