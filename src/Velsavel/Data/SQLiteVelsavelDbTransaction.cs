@@ -62,17 +62,9 @@ namespace Velsavel.Data
 
         public void Dispose()
         {
-            if (wasInTransaction)
+            if (wasInTransaction || dbTrans.IsInTransaction)
             {
-                if (savePoint != null)
-                {
-                    dbTrans.RollbackTo(savePoint);
-                    savePoint = null;
-                }
-            }
-            else if (dbTrans.IsInTransaction)
-            {
-                dbTrans.Rollback();
+                Rollback();
             }
         }
     }
