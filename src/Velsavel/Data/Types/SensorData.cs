@@ -272,7 +272,7 @@ namespace Velsavel.Data.Types
 				return null;
 			}
 
-			return (int)(datetime.Value.ToUniversalTime () - BaseUtcTime).TotalSeconds;
+			return ToUtcTimestamp (datetime.Value);
 		}
 
 		public static DateTime ToUtcDateTime(int timestamp)
