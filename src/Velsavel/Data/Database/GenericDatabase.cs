@@ -70,27 +70,8 @@ namespace Velsavel.Data.Database
 
         public int InsertIfNotExist<T>(IEnumerable<T> vals) where T : new()
         {
-            var ret = 0;
-            lock (locker)
-            {
-                using (var con = _dbMan.OpenConnection())
-                {
-                    con.CreateTableIfNotExists<T>();
-                    using (var transaction = con.BeginTransaction())
-                    {
-                        foreach (var val in vals)
-                        {
-                            try
-                            {
-                                con.Insert<T>(val, references: false);
-                            }
-                            catch { }
-                        }
-                        transaction.Commit();
-                    }
-                }
-            }
-            return ret;
+            TryInsertAll<T>(vals);
+            return 0;
         }
         
         public int Update<T>(T val) where T : new()
