@@ -216,7 +216,7 @@ namespace Velsavel.Data
             }
             try
             {
-                return this.dbConn.Execute(string.Format(deleteFormat, filterParams));
+                return this.dbConn.Execute(string.Format(deleteFormat, ParameterPlaceholders(filterParams)), filterParams);
             }
             catch (Exception) 
             {
@@ -263,9 +263,15 @@ namespace Velsavel.Data
             {
                 selectFormat += string.Format(" WHERE {0}", sqlFormat);
             }
-            string sql = string.Format(selectFormat, filterParams);
-            var cmd = this.dbConn.CreateCommand(sql);
+            string sql = string.Format(selectFormat, ParameterPlaceholders(filterParams));
+            var cmd = this.dbConn.CreateCommand(sql, filterParams);
             return cmd.ExecuteQuery<T>();
+        }
+
+        // each {n} of a filter format becomes the numbered parameter ?(n+1), bound to filterParams[n]
+        private static object[] ParameterPlaceholders(object[] filterParams)
+        {
+            return filterParams.Select((value, index) => (object)("?" + (index + 1))).ToArray();
         }
 
         public List<T> SelectRange<T>(int offset, int count, string where = null, string orderby = null)

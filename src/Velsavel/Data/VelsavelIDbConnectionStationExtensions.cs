@@ -169,12 +169,12 @@ namespace Velsavel.Data
             List<IStationProfile> stations = new List<IStationProfile>();
             if (!String.IsNullOrWhiteSpace(Site) && !String.IsNullOrWhiteSpace(Location) && !String.IsNullOrWhiteSpace(Name))
             {
-                string expr = "Site = '{0}' AND Location = '{1}'";
+                string expr = "Site = {0} AND Location = {1}";
                 if (!String.IsNullOrWhiteSpace(Uid))
                 {
-                    expr = "Uid = '{2}'"; //silly, but intentional singularity
+                    expr = "Uid = {2}"; //silly, but intentional singularity
                 }
-                stations.AddRange(Db.SelectStations(expr, EscapeSqlLiteral(Site), EscapeSqlLiteral(Location), EscapeSqlLiteral(Uid)));
+                stations.AddRange(Db.SelectStations(expr, Site, Location, Uid));
             }
             //check name
             foreach (var i in stations)
@@ -190,11 +190,6 @@ namespace Velsavel.Data
             }
 
             return null;
-        }
-
-        private static string EscapeSqlLiteral(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
         }
 
         public static IStationProfile CreateOrGetStationFromNames(this IVelsavelDbConnection Db, string Site, string Location, string Name, string Uid, string ProductCode, int? CompanyId = null)
