@@ -177,7 +177,7 @@ namespace Velsavel.Data
             ISensorPreferences config = null;
             if (profile.ConfigId != null)
             {
-                var type = VelsavelIDbConnectionWriteExtensions.TypeNameToType(profile.DataType);
+                var type = VelsavelIDbConnectionWriteExtensions.TypeNameToType(profile.ConfigType);
                 config = Db.Select<ISensorPreferences>(type, "Id = {0}", profile.ConfigId).FirstOrDefault();
             }
 
@@ -189,8 +189,8 @@ namespace Velsavel.Data
         {
             if (profile.ConfigId != null)
             {
-                var type = VelsavelIDbConnectionWriteExtensions.TypeNameToType(profile.DataType);
-                if (Db.TableExists(type.Name))
+                var type = VelsavelIDbConnectionWriteExtensions.TypeNameToType(profile.ConfigType);
+                if (type != null && Db.TableExists(type.Name))
                 {
                     Db.Delete(type, "Id = {0}", profile.ConfigId);
                 }

@@ -61,6 +61,7 @@ namespace Velsavel.Tests.Data
             {
                 var profile = SaveProfile(con, "AF100101", typeof(AquaflexData));
                 var records = AquaflexRecords();
+                Assert.Contains("Temperature:12.5", records[0].ToString()); // not stored yet, so with no SensorId
 
                 con.InsertSensorData(profile, records);
                 con.InsertSensorData(profile, records); // a second download of the same records adds none
@@ -69,6 +70,26 @@ namespace Velsavel.Tests.Data
                 AssertSameRecords(records, listed);
                 Assert.All(listed.Cast<AquaflexData>(), d => Assert.Equal(d.Level - 1.0, d.Corner, 6));
                 Assert.Equal(Start.AddHours(2), profile.LatestDataTimeStamp);
+            }
+        }
+
+        [Fact]
+        public void DeletingASensorKeepsTheRecordsOfTheOthers()
+        {
+            using (var con = NewDatabase().OpenConnection())
+            {
+                var kept = SaveProfile(con, "AF100101", typeof(AquaflexData));
+                var deleted = SaveProfile(con, "AF100102", typeof(AquaflexData));
+                con.InsertSensorData(kept, AquaflexRecords());
+                con.InsertSensorData(deleted, AquaflexRecords());
+                deleted.ConfigId = con.Select<AquaflexData>().First().Id; // a settings row whose id is also one of kept's records
+                con.Save(deleted);
+
+                con.DeleteSensorProfile(deleted);
+
+                Assert.Equal(3, con.ListSensorRecords(kept, Start.AddDays(-1), Start.AddDays(1)).Count);
+                Assert.Equal(3, con.Select<AquaflexData>().Count);
+                Assert.Equal("AF100101", con.Select<SensorProfile>().Single().Uid);
             }
         }
 

@@ -210,6 +210,14 @@ namespace Velsavel.Data.Types
 
         static string[] propsToRemove = new [] { "Id", "SourceId", "UniqueCode", "DataDateStamp", "DataDateTime", "DataDateTimeUtc", "DataTimestamp", "SensorId" };
 
+		/// <summary>
+		/// Leaves UniqueCode out of the serialized text while the SensorId, which its getter needs, is not set.
+		/// </summary>
+		public bool? ShouldSerialize(string fieldName)
+		{
+			return fieldName == nameof(UniqueCode) && SensorId == 0 ? false : (bool?)null;
+		}
+
 		public override string ToString()
 		{
             string strVal = TypeSerializer.SerializeToString(this, this.GetType());
