@@ -39,6 +39,15 @@ namespace Velsavel.Tests.Products
         }
 
         [Fact]
+        public void EachRegisterTableIsReadWithItsFunctionCode()
+        {
+            Assert.Equal(1, ModbusRTUPacket.CreateReadDigitalHoldingRegs(1, 0, 2).Function);
+            Assert.Equal(2, ModbusRTUPacket.CreateReadDigitalInputRegs(1, 0, 2).Function);
+            Assert.Equal(3, ModbusRTUPacket.CreateReadAnalogHoldingRegs(1, 0, 2).Function);
+            Assert.Equal(4, ModbusRTUPacket.CreateReadAnalogInputRegs(1, 0, 2).Function);
+        }
+
+        [Fact]
         public void CorruptedPacketIsRefused()
         {
             var bytes = new ModbusRTUPacket(1, 3, new byte[] { 2, 0x01, 0x2C }).ToBytes();

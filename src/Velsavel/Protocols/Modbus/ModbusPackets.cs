@@ -57,7 +57,7 @@ namespace Velsavel.Protocols.Modbus
             ReadCoil = 0x01,
             ReadInputStatus = 0x02,
             ReadHoldingRegisters = 0x03,
-            ReadExceptionStatus = 0x04,
+            ReadInputRegisters = 0x04,
             ReportSlaveID = 0x11,
             Exception = 0x83
         };
@@ -96,17 +96,17 @@ namespace Velsavel.Protocols.Modbus
 
         public static ModbusRTUPacket CreateReadDigitalHoldingRegs(byte slaveAddress, ushort startReg, ushort numRegs)
         {
-            return (CreateFunctionReadRegs(slaveAddress, 0x0C, startReg, numRegs));
+            return (CreateFunctionReadRegs(slaveAddress, (byte)ModbusRTUPacket.FunctionCodes.ReadCoil, startReg, numRegs));
         }
 
         public static ModbusRTUPacket CreateReadAnalogInputRegs(byte slaveAddress, ushort startReg, ushort numRegs)
         {
-            return (CreateFunctionReadRegs(slaveAddress, (byte)ModbusRTUPacket.FunctionCodes.ReadHoldingRegisters, startReg, numRegs));
+            return (CreateFunctionReadRegs(slaveAddress, (byte)ModbusRTUPacket.FunctionCodes.ReadInputRegisters, startReg, numRegs));
         }
 
         public static ModbusRTUPacket CreateReadAnalogHoldingRegs(byte slaveAddress, ushort startReg, ushort numRegs)
         {
-            return (CreateFunctionReadRegs(slaveAddress, (byte)ModbusRTUPacket.FunctionCodes.ReadExceptionStatus, startReg, numRegs));
+            return (CreateFunctionReadRegs(slaveAddress, (byte)ModbusRTUPacket.FunctionCodes.ReadHoldingRegisters, startReg, numRegs));
         }
 
         public static ModbusRTUPacket CreateFunctionReadRegs(byte slaveAddress, byte function, ushort startReg, ushort numRegs)
