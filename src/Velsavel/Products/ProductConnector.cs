@@ -399,6 +399,7 @@ namespace Velsavel.Products {
                             if (task.IsFaulted)
                             {
                                 var exception = task.Exception.GetBaseException(); // gets the original exception
+                                if (throwException) throw exception;
                                 return 0;
                             }
                             if (task.IsCanceled || task.IsFaulted)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Velsavel.Data.Types;
 using Velsavel.Products;
@@ -39,6 +40,21 @@ namespace Velsavel.Tests.Products
             IProductConnector connector;
             Assert.True(stream.TryConnectToVelsavelProduct(out connector));
             Assert.IsType(connectorType, connector);
+        }
+
+        // a line that fails under the reader
+        class BrokenLine : MemoryStream
+        {
+            public override int Read(byte[] buffer, int offset, int count) { throw new IOException("line lost"); }
+        }
+
+        [Fact]
+        public void CustomReadThrowsTheLinesError()
+        {
+            var connector = new ProductConnector(new BrokenLine(), "95", "SI95", "95001", "WiFi 95001", "95001");
+
+            var error = Assert.ThrowsAny<AggregateException>(() => connector.Read(new byte[4], 0, 4, throwException: true, useCustomRead: true));
+            Assert.IsType<IOException>(error.GetBaseException());
         }
 
         // SI95 memory: block 0 the configuration, blocks 1.. 42 records of corner, level, temperature
