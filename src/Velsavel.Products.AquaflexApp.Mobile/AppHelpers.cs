@@ -597,7 +597,7 @@ namespace Velsavel.Products.AquaflexApp
 		public static View MakeSettingButtonItemBindTitle(Binding binding, string description, Button button, EventHandler onclick)
 		{
 			var labelledControlView = new LabelledControlView(button);
-			labelledControlView.SetBinding(Label.TextProperty, binding);
+			labelledControlView.SetBinding(LabelledControlView.TitleTextProperty, binding);
 			labelledControlView.DescriptionText = description;
 
 			button.WidthRequest = ButtonInlineMinWidth;
