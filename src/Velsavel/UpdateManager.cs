@@ -12,7 +12,7 @@ namespace Velsavel
     public class UpdateManager : INotifyPropertyChanged
     {
         private const int requestTimeout              = 30000;
-        private static string updateBaseUrl           = Environment.GetEnvironmentVariable("VELSAVEL_UPDATE_URL") ?? "http://update.example/Updates/Applications";
+        private static string updateBaseUrl           = Environment.GetEnvironmentVariable("VELSAVEL_UPDATE_URL") ?? "https://update.example/Updates/Applications";
         private string _appName                       = null;
         private Assembly _entryAssembly               = null;
         private VersionInfo _entryVersionInfo         = null;

@@ -11,7 +11,7 @@ namespace Velsavel.WebAPI.Version1
 {
     public class WebApiServiceClient : IDisposable
     {
-        readonly string url = Environment.GetEnvironmentVariable("VELSAVEL_WEBAPI_URL") ?? "http://api.sensorhub.example/";
+        readonly string url = Environment.GetEnvironmentVariable("VELSAVEL_WEBAPI_URL") ?? "https://api.sensorhub.example/";
         ServiceStack.JsonServiceClient client;
         public string sessionID;
 
